@@ -1,0 +1,70 @@
+using System;
+using System.DirectoryServices;
+using System.Text;
+using System.Configuration;
+
+namespace Catalyst.SharePoint.Authentication
+{
+    public class ADHelpers
+    {
+        public static string GetPropertyFromOtherProperty(string propSearchName, string propSearchValue, string propReturnName)
+        {
+            try
+            {
+                using (DirectoryEntry entry = GetDirectoryEntry(ConfigurationManager.ConnectionStrings["LocalAdServer"].ConnectionString, ConfigurationManager.AppSettings["ADDomainBlackslashUsername"], ConfigurationManager.AppSettings["ADPassword"]))
+                {
+                    DirectorySearcher search = new DirectorySearcher(entry);
+                    // Only the search value is escaped; the attribute name is inserted as given.
+                    search.Filter = string.Format("({0}={1})", propSearchName, EscapeLdapFilterValue(propSearchValue));
+                    search.PropertiesToLoad.Add(propReturnName);
+                    SearchResult result = search.FindOne();
+
+                    // More than one value for the requested attribute is treated the same as no
+                    // match.
+                    if (result != null && result.Properties[propReturnName].Count == 1)
+                        return result.Properties[propReturnName][0].ToString();
+                    else
+                        return "User not found.";
+                }
+            }
+            catch (Exception ex)
+            {
+                // Errors are returned as the exception text rather than thrown, so callers cannot
+                // tell a failure from a found value by type alone.
+                return ex.ToString();
+            }
+
+        }
+        public static DirectoryEntry GetDirectoryEntry(string path, string username, string password)
+        {
+            return new DirectoryEntry(path, username, password, AuthenticationTypes.Secure);
+        }
+
+        /// <summary>
+        /// Escapes the characters with special meaning in an LDAP filter as backslash plus two hex
+        /// digits, so "a*b" becomes "a\2ab". Null input returns null.
+        /// </summary>
+        private static string EscapeLdapFilterValue(string value)
+        {
+            if (value == null)
+                return null;
+
+            StringBuilder escaped = new StringBuilder();
+            foreach (char c in value)
+            {
+                switch (c)
+                {
+                    // The backslash is handled like the other special characters, so an escape
+                    // already present in the input is escaped again rather than passed through.
+                    case '\\': escaped.Append("\\5c"); break;
+                    case '*': escaped.Append("\\2a"); break;
+                    case '(': escaped.Append("\\28"); break;
+                    case ')': escaped.Append("\\29"); break;
+                    case '\0': escaped.Append("\\00"); break;
+                    default: escaped.Append(c); break;
+                }
+            }
+            return escaped.ToString();
+        }
+    }
+}

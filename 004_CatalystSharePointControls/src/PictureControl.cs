@@ -1,0 +1,35 @@
+namespace Catalyst.SharePoint.Controls
+{
+    using System;
+    using System.Web.UI;
+    using System.Web.UI.HtmlControls;
+
+    public class PictureControl : BaseControl
+    {
+        // Methods
+        public PictureControl() { }
+
+        public PictureControl(string name, string value, bool isRequired, string displayName, string serviceMethod_URL): base(name, value, isRequired, displayName, serviceMethod_URL) { }
+
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+
+            // ScriptManager.GetCurrent returns null when the page has no ScriptManager, so the
+            // check below must come before any use of Services.
+            ScriptManager manager = ScriptManager.GetCurrent(base.Page);
+            if (manager == null)
+            {
+                throw new Exception("A ScriptManager control must exist on the current page.");
+            }
+
+            // Adding the reference before render lets the page emit the client proxy script for
+            // ServiceURL; the Contains check avoids registering it again.
+            ServiceReference item = new ServiceReference(this.ServiceURL);
+            if (!manager.Services.Contains(item))
+            {
+                manager.Services.Add(item);
+            }
+        }
+    }
+}

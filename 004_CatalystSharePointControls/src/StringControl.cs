@@ -1,0 +1,17 @@
+namespace Catalyst.SharePoint.Controls
+{
+    using System.Web.UI;
+    using System.Web.UI.HtmlControls;
+
+    /// <summary>
+    /// Adds no behaviour of its own; name, value, required flag, label and service address are all
+    /// held by BaseControl.
+    /// </summary>
+    public class StringControl : BaseControl
+    {
+        // Methods
+        public StringControl() { }
+
+        public StringControl(string name, string value, bool isRequired, string displayName, string serviceMethod_URL) : base(name, value, isRequired, displayName, serviceMethod_URL) { }
+    }
+}

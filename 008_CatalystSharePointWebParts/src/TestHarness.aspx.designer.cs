@@ -1,0 +1,7 @@
+namespace Catalyst.SharePoint.WebParts
+{
+    public partial class TestHarness
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}
