@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Administration;
 using Catalyst.SharePoint.Authentication;
 using SPConfigModType = Microsoft.SharePoint.Administration.SPWebConfigModification.SPWebConfigModificationType;

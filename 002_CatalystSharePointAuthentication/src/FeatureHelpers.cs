@@ -22,7 +22,7 @@ namespace Catalyst.SharePoint.Authentication
         /// <summary>
         /// Builds an app key = value entry for the appSettings of the web.config and adds it to or removes it from the web app
         /// </summary>
-        public static void BuildAppSetting(string key, string value, SPWebApplication app, bool trueToAddFalseToRemove, ref uint sequence, bool addToCentralADmin)
+        public static void BuildAppSetting(string key, string value, SPWebApplication app, bool trueToAddFalseToRemove, ref uint sequence, bool addToCentralADmin = false)
         {
             // The name is an XPath predicate on the key, relative to appSettings, so a second add
             // with the same key finds the existing node instead of adding a duplicate.
@@ -57,7 +57,7 @@ namespace Catalyst.SharePoint.Authentication
                 RemoveMod(app, m, addToCetnralAdmin);
         }
 
-        public static void BuildAssembly(string assembly, SPWebApplication app, bool trueToAddFalseToRemove, ref uint sequence, bool addToCentralAdmin)
+        public static void BuildAssembly(string assembly, SPWebApplication app, bool trueToAddFalseToRemove, ref uint sequence, bool addToCentralAdmin = false)
         {
             var m = BuildModification(
                     string.Format("add[@assembly='{0}']", assembly),
@@ -91,7 +91,7 @@ namespace Catalyst.SharePoint.Authentication
             return mod;
         }
 
-        public static void AddMod(SPWebApplication app, SPWebConfigModification mod, bool addToCentralAdmin)
+        public static void AddMod(SPWebApplication app, SPWebConfigModification mod, bool addToCentralAdmin = false)
         {
             app.WebConfigModifications.Add(mod);
 
@@ -117,7 +117,7 @@ namespace Catalyst.SharePoint.Authentication
             }
         }
 
-        public static SPAdministrationWebApplication GetCentralAdminWebApp(SPWebApplication app)
+        public static SPAdministrationWebApplication GetCentralAdminWebApp(this SPWebApplication app)
         {
             return SPAdministrationWebApplication.GetInstanceLocalToFarm(app.Farm);
         }
@@ -144,7 +144,7 @@ namespace Catalyst.SharePoint.Authentication
             centralAdmin.WebConfigModifications.Clear();
         }
 
-        public static void AddOrRemoveMod(SPWebApplication app, string name, string xpath, string value, SPWebConfigModification.SPWebConfigModificationType type, ref uint sequence, bool trueToAddFalseToRemove, bool addToCentralAdmin)
+        public static void AddOrRemoveMod(SPWebApplication app, string name, string xpath, string value, SPWebConfigModification.SPWebConfigModificationType type, ref uint sequence, bool trueToAddFalseToRemove, bool addToCentralAdmin = false)
         {
             var mod = BuildModification(
                     name,

@@ -1,7 +1,6 @@
 using System.Web.Security;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Security;
 
 namespace Catalyst.SharePoint.Authentication
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Web.Security;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Security;
 using System.Configuration;
 
 namespace Catalyst.SharePoint.Authentication

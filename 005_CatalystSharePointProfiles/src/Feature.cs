@@ -3,16 +3,11 @@ using System.Web;
 using System.Runtime.InteropServices;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Navigation;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.WebPartPages.Communication;
 using System.Xml.XPath;
 using System.IO;
 using Catalyst.SharePoint.Utilities;
 using Catalyst.SharePoint.Authentication;
-using Microsoft.SharePoint.Workflow;
-using Microsoft.SharePoint.MobileControls;
 
 namespace Catalyst.SharePoint.Profiles
 {

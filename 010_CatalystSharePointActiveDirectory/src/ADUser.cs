@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.DirectoryServices;
 
 
-namespace Catalyst.SharePoint.Authentication
+namespace Catalyst.SharePoint.ActiveDirectory
 {
     public class ADUser
     {

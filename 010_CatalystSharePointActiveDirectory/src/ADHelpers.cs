@@ -3,7 +3,7 @@ using System.DirectoryServices;
 using System.Text;
 using System.Configuration;
 
-namespace Catalyst.SharePoint.Authentication
+namespace Catalyst.SharePoint.ActiveDirectory
 {
     public class ADHelpers
     {
@@ -38,6 +38,29 @@ namespace Catalyst.SharePoint.Authentication
         public static DirectoryEntry GetDirectoryEntry(string path, string username, string password)
         {
             return new DirectoryEntry(path, username, password, AuthenticationTypes.Secure);
+        }
+
+        /// <summary>
+        /// The first value of a property of a search result as text, or an empty string when the
+        /// result does not hold it.
+        /// </summary>
+        public static string GetPropertyFromResult(SearchResult sr, string propertyName)
+        {
+            if (sr.Properties.Contains(propertyName) && sr.Properties[propertyName].Count > 0)
+                return sr.Properties[propertyName][0].ToString();
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Converts a Windows file time (100-nanosecond intervals since 1601, as lastLogon holds it)
+        /// to a local date; an empty or zero value gives DateTime.MinValue.
+        /// </summary>
+        public static DateTime GetDateTimeFromWindowsFileDate(string fileTime)
+        {
+            long ticks;
+            if (!long.TryParse(fileTime, out ticks) || ticks <= 0)
+                return DateTime.MinValue;
+            return DateTime.FromFileTime(ticks);
         }
 
         /// <summary>
