@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Text;
 using System.Configuration;
@@ -41,6 +42,73 @@ namespace Catalyst.SharePoint.ActiveDirectory
         }
 
         /// <summary>
+        /// An entry bound with the service account of the settings; the directory's root when no
+        /// path is given.
+        /// </summary>
+        internal static DirectoryEntry GetServiceAccountEntry(string path = null)
+        {
+            return GetDirectoryEntry(path ?? ConfigurationManager.ConnectionStrings["LocalAdServer"].ConnectionString, ConfigurationManager.AppSettings["ADDomainBlackslashUsername"], ConfigurationManager.AppSettings["ADPassword"]);
+        }
+
+        /// <summary>
+        /// The directory users whose account name matches usernameToMatch (its '%' wildcards become
+        /// the directory's '*'; empty matches everyone) and, when a date is given, who have not
+        /// logged on since it.
+        /// </summary>
+        public static List<ADUser> GetProfiles(string usernameToMatch, DateTime? userInactiveSinceDate)
+        {
+            string name = string.IsNullOrEmpty(usernameToMatch) ? "*" : EscapeLdapFilterValue(usernameToMatch).Replace("%", "*");
+            string filter = string.Format("(&(objectClass=user)(sAMAccountName={0}))", name);
+            if (userInactiveSinceDate.HasValue)
+                filter = string.Format("(&{0}(|(!(lastLogon=*))(lastLogon<={1})))", filter, userInactiveSinceDate.Value.ToFileTime());
+
+            List<ADUser> users = new List<ADUser>();
+            using (DirectoryEntry entry = GetServiceAccountEntry())
+            using (DirectorySearcher search = new DirectorySearcher(entry, filter))
+            {
+                foreach (SearchResult result in search.FindAll())
+                {
+                    ADUser user = new ADUser();
+                    user.Populate(result);
+                    users.Add(user);
+                }
+            }
+            return users;
+        }
+
+        public static int GetNumberOfInactiveProfilesSince(DateTime userInactiveSinceDate)
+        {
+            return GetProfiles(string.Empty, userInactiveSinceDate).Count;
+        }
+
+        /// <summary>
+        /// Writes the attributes of the user's entry with the service account; an empty value
+        /// clears the attribute.
+        /// </summary>
+        public static void SetProperties(string username, Dictionary<string, string> properties)
+        {
+            using (DirectoryEntry entry = GetServiceAccountEntry())
+            using (DirectorySearcher search = new DirectorySearcher(entry, string.Format("(&(objectClass=user)(sAMAccountName={0}))", EscapeLdapFilterValue(username))))
+            {
+                SearchResult result = search.FindOne();
+                if (result == null)
+                    throw new ArgumentException(string.Format("The directory has no user '{0}'.", username));
+
+                using (DirectoryEntry user = GetServiceAccountEntry(result.Path))
+                {
+                    foreach (KeyValuePair<string, string> property in properties)
+                    {
+                        if (!string.IsNullOrEmpty(property.Value))
+                            user.Properties[property.Key].Value = property.Value;
+                        else if (user.Properties.Contains(property.Key))
+                            user.Properties[property.Key].Value = null;
+                    }
+                    user.CommitChanges();
+                }
+            }
+        }
+
+        /// <summary>
         /// The first value of a property of a search result as text, or an empty string when the
         /// result does not hold it.
         /// </summary>
@@ -67,7 +135,7 @@ namespace Catalyst.SharePoint.ActiveDirectory
         /// Escapes the characters with special meaning in an LDAP filter as backslash plus two hex
         /// digits, so "a*b" becomes "a\2ab". Null input returns null.
         /// </summary>
-        private static string EscapeLdapFilterValue(string value)
+        internal static string EscapeLdapFilterValue(string value)
         {
             if (value == null)
                 return null;
