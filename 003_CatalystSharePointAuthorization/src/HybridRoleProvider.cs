@@ -33,12 +33,12 @@ namespace Catalyst.SharePoint.Authorization
             sqlConfig.Add("connectionStringName", "LocalSqlServer");
             _sqlRoleProvider.Initialize("AspNetSqlRoleProvider", sqlConfig);
 
-            // The setting's parsed value is copied into the flag as it stands. Convert.ToBoolean
-            // throws FormatException on text other than "true" or "false" in any case, so a
-            // malformed value fails initialization.
+            // The flag is the setting negated: true for SharePoint means false for SQL.
+            // Convert.ToBoolean throws FormatException on text other than "true" or "false" in
+            // any case, so a malformed value fails initialization.
             if (ConfigurationManager.AppSettings["UseSharePointForRoleProvider"] != null)
             {
-                _trueForSQLFalseForSharePoint = Convert.ToBoolean(ConfigurationManager.AppSettings["UseSharePointForRoleProvider"]);
+                _trueForSQLFalseForSharePoint = !Convert.ToBoolean(ConfigurationManager.AppSettings["UseSharePointForRoleProvider"]);
             }
         }
 
