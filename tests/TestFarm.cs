@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Xml.Linq;
+using Catalyst.SharePoint.Authentication;
+using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Xunit;
 
@@ -23,6 +25,24 @@ namespace Catalyst.SharePoint.Tests
         public static string Hive
         {
             get { return Path.Combine(Path.GetDirectoryName(Environment.GetEnvironmentVariable("SHAREPOINT_FARM")), "12"); }
+        }
+
+        /// <summary>Installs a feature of the installer's folder as stsadm would, from the farm's FEATURES folder.</summary>
+        public static SPFeatureDefinition InstallFeature(string name)
+        {
+            string folder = Path.Combine(Hive, "TEMPLATE", "FEATURES", name);
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Features", name, "Feature.xml"), Path.Combine(folder, "Feature.xml"), true);
+            return SPFarm.Local.FeatureDefinitions.Add(name + @"\Feature.xml", Guid.Empty, true);
+        }
+
+        /// <summary>Writes the settings where the installer leaves them for the features.</summary>
+        public static void WriteSettings(HybridProviderSettings settings)
+        {
+            using (StreamWriter writer = new StreamWriter(@"C:\HybridProviderSettings.xml"))
+            {
+                writer.Write(HybridProviderSettings.SerializeSettings(settings));
+            }
         }
 
         public static XDocument WebConfig(SPWebApplication app)

@@ -40,13 +40,18 @@ namespace Catalyst.SharePoint.Authentication
                 RemoveMod(app, m, addToCentralADmin);
         }
 
-        public static void BuildConnectionString(string name, string connectionString, SPWebApplication app, bool trueToAddFalseToRemove, ref uint sequence, bool addToCetnralAdmin)
+        /// <summary>
+        /// A providerName is written only when one is given: SQL Server's own provider needs none.
+        /// </summary>
+        public static void BuildConnectionString(string name, string connectionString, SPWebApplication app, bool trueToAddFalseToRemove, ref uint sequence, bool addToCetnralAdmin, string providerName = null)
         {
 
             var m = BuildModification(
                     string.Format("add[@name='{0}']", name),
                     "configuration/connectionStrings",
-                    string.Format("<add name=\"{0}\" connectionString=\"{1}\" />", name, connectionString),
+                    string.IsNullOrEmpty(providerName)
+                        ? string.Format("<add name=\"{0}\" connectionString=\"{1}\" />", name, connectionString)
+                        : string.Format("<add name=\"{0}\" connectionString=\"{1}\" providerName=\"{2}\" />", name, connectionString, providerName),
                     SPWebConfigModification.SPWebConfigModificationType.EnsureChildNode,
                     ref sequence
                     );

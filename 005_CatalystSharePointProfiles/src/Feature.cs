@@ -8,6 +8,7 @@ using System.Xml.XPath;
 using System.IO;
 using Catalyst.SharePoint.Utilities;
 using Catalyst.SharePoint.Authentication;
+using Catalyst.SharePoint.ActiveDirectory;
 
 namespace Catalyst.SharePoint.Profiles
 {
@@ -53,7 +54,7 @@ namespace Catalyst.SharePoint.Profiles
             Guid picLibListID = GetPicLibId(app);
             // The shared page is only restored when no other web application still uses the
             // feature.
-            if (HybridProvider.FeatureIsInstalledOnOnlyOneWebApp("HybridProfiler"))
+            if (FeatureHelpers.FeatureIsInstalledOnOnlyOneWebApp("HybridProfiler"))
             {
                 RetractUserControl(settings);
             }

@@ -5,6 +5,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 using Npgsql;
 
 namespace SqlServerStandIn
@@ -44,7 +45,25 @@ namespace SqlServerStandIn
         public override void Prepare() { _inner.Prepare(); }
         protected override DbParameter CreateDbParameter() { return _inner.CreateParameter(); }
 
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) { Adapt(); return _inner.ExecuteReader(behavior); }
+        /// <summary>
+        /// A procedure that ends with a second result set holding the count of all matches is a
+        /// function with one more column, "TotalRecords": its rows come first, then that count.
+        /// </summary>
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
+        {
+            Adapt();
+            DbDataReader reader = _inner.ExecuteReader(behavior);
+            if (!Enumerable.Range(0, reader.FieldCount).Any(i => reader.GetName(i) == "TotalRecords"))
+                return reader;
+
+            DataTable rows = new DataTable();
+            rows.Load(reader);
+            DataTable total = new DataTable();
+            total.Columns.Add("TotalRecords", typeof(int));
+            total.Rows.Add(rows.Rows.Count == 0 ? 0 : rows.Rows[0]["TotalRecords"]);
+            rows.Columns.Remove("TotalRecords");
+            return new DataTableReader(new[] { rows, total });
+        }
         public override int ExecuteNonQuery() { Adapt(); return _inner.ExecuteNonQuery(); }
         public override object ExecuteScalar() { Adapt(); return _inner.ExecuteScalar(); }
 

@@ -491,7 +491,8 @@ BEGIN
     END IF;
 END $$;
 
--- Profiles; ProfileAuthOptions: 0 anonymous, 1 authenticated, 2 all.
+-- Profiles; ProfileAuthOptions: 0 anonymous, 1 authenticated, 2 all. aspnet_Profile_GetProfiles' count of all
+-- matches, SQL Server's second result set, is its column "TotalRecords".
 CREATE FUNCTION profile_matches(anonymous boolean, options int) RETURNS boolean LANGUAGE sql AS $$
     SELECT options = 2 OR (options = 0 AND anonymous) OR (options = 1 AND NOT anonymous)
 $$;
@@ -533,9 +534,9 @@ END $$;
 
 CREATE FUNCTION aspnet_Profile_GetProfiles("ApplicationName" text, "ProfileAuthOptions" int, "PageIndex" int, "PageSize" int,
     "UserNameToMatch" text, "InactiveSinceDate" timestamp)
-RETURNS TABLE ("UserName" text, "IsAnonymous" boolean, "LastUpdatedDate" timestamp, "LastActivityDate" timestamp, "Size" int) LANGUAGE sql AS $$
+RETURNS TABLE ("UserName" text, "IsAnonymous" boolean, "LastUpdatedDate" timestamp, "LastActivityDate" timestamp, "Size" int, "TotalRecords" int) LANGUAGE sql AS $$
     SELECT u.UserName, u.IsAnonymous, p.LastUpdatedDate, u.LastActivityDate,
-           (length(p.PropertyNames) + length(p.PropertyValuesString) + length(p.PropertyValuesBinary))::int
+           (length(p.PropertyNames) + length(p.PropertyValuesString) + length(p.PropertyValuesBinary))::int, (count(*) OVER ())::int
       FROM aspnet_Users u JOIN aspnet_Profile p ON p.UserId = u.UserId
      WHERE u.ApplicationId = app_id("ApplicationName", false) AND profile_matches(u.IsAnonymous, "ProfileAuthOptions")
        AND ("UserNameToMatch" IS NULL OR u.LoweredUserName LIKE lower("UserNameToMatch"))

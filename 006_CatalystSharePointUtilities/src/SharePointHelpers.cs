@@ -1,0 +1,70 @@
+using System;
+using System.Text.RegularExpressions;
+using System.Web;
+using Microsoft.SharePoint;
+
+namespace Catalyst.SharePoint.Utilities
+{
+    /// <summary>
+    /// The current site collection and its webs, opened afresh for each call (callers dispose what
+    /// they get), and captions for the screens' messages.
+    /// </summary>
+    public static class SharePointHelpers
+    {
+        public enum CaptionType
+        {
+            Information,
+            Warning,
+            Error,
+            Success,
+            Completion,
+            error = Error,
+            success = Success
+        }
+
+        public static SPSite NewSite()
+        {
+            return new SPSite(SPContext.Current.Site.ID);
+        }
+
+        public static SPWeb GetRootWeb()
+        {
+            return NewSite().RootWeb;
+        }
+
+        public static SPWebCollection GetAllWebs()
+        {
+            return NewSite().AllWebs;
+        }
+
+        public static SPWeb GetWeb(Guid id)
+        {
+            return NewSite().OpenWeb(id);
+        }
+
+        /// <summary>
+        /// The text, HTML-encoded, as a caption coloured by its type.
+        /// </summary>
+        public static string SetText(string text, CaptionType type)
+        {
+            string colour;
+            switch (type)
+            {
+                case CaptionType.Error: colour = "#c00000"; break;
+                case CaptionType.Warning: colour = "#c06000"; break;
+                case CaptionType.Success:
+                case CaptionType.Completion: colour = "#008000"; break;
+                default: colour = "#000080"; break;
+            }
+            return string.Format("<span class=\"caption-{0}\" style=\"color:{1}\">{2}</span>", type.ToString().ToLower(), colour, HttpUtility.HtmlEncode(text));
+        }
+
+        /// <summary>
+        /// "FirstName" gives "First Name".
+        /// </summary>
+        public static string ConvertFromCamelCase(string name)
+        {
+            return Regex.Replace(name, "(?<=[a-z0-9])(?=[A-Z])", " ");
+        }
+    }
+}
