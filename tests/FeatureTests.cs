@@ -62,5 +62,85 @@ namespace Catalyst.SharePoint.Tests
             Assert.Null(site.XPathSelectElement("configuration/system.web/authentication/forms"));
             Assert.Null(TestFarm.WebConfig(app.GetCentralAdminWebApp()).XPathSelectElement("configuration/appSettings/add"));
         }
+    
+
+        [Fact]
+        public void HybridRollerFeatureMakesHybridRollerTheRoleManager()
+        {
+            SPWebApplication app = TestFarm.NewFarm();
+            SPFeatureDefinition definition = TestFarm.InstallFeature("HybridRoller");
+
+            app.Features.Add(definition.Id);
+            XDocument config = TestFarm.WebConfig(app);
+            Assert.Equal("true", Value(config, "configuration/system.web/roleManager", "enabled"));
+            Assert.Equal("HybridRoller", Value(config, "configuration/system.web/roleManager", "defaultProvider"));
+            Assert.Equal("Catalyst.SharePoint.Authorization.HybridRoller", Value(config, "configuration/system.web/roleManager/providers/add[@name='HybridRoller']", "type"));
+            Assert.Equal("12", Value(config, "configuration/appSettings/add[@key='HybridProvider_RollerExpirationHours']", "value"));
+            Assert.Equal("HybridRoller", SPFarm.Local.Services.GetValue<SPWebService>().WebApplications[0].GetIisSettingsWithFallback(SPUrlZone.Default).RoleManager);
+            Assert.NotNull(TestFarm.WebConfig(app.GetCentralAdminWebApp()).XPathSelectElement("configuration/system.web/roleManager/providers"));
+
+            app.Features.Remove(definition.Id, false);
+            config = TestFarm.WebConfig(app);
+            Assert.Null(Value(config, "configuration/system.web/roleManager", "defaultProvider"));
+            Assert.Null(config.XPathSelectElement("configuration/system.web/roleManager/providers/add"));
+            Assert.Null(config.XPathSelectElement("configuration/appSettings/add"));
+        }
+
+        [Fact]
+        public void HybridProfilerFeatureAddsThePictureLibraryProfileAndUserPage()
+        {
+            SPWebApplication app = TestFarm.NewFarm();
+            HybridProviderSettings settings = Settings();
+            settings.ProfileProperties.Add(new HybridProperty { Name = "title", TypeName = "Catalyst.SharePoint.Controls.StringControl, Catalyst.SharePoint.Controls", IsSQL = false });
+            TestFarm.WriteSettings(settings);
+            SPFeatureDefinition definition = TestFarm.InstallFeature("HybridProfiler");
+            string userPage = System.IO.Path.Combine(TestFarm.Hive, "TEMPLATE", "LAYOUTS", "userdisp.aspx");
+            string original = System.IO.File.ReadAllText(userPage);
+
+            app.Features.Add(definition.Id);
+            Assert.False(System.IO.File.Exists(@"C:\HybridProviderSettings.xml"));
+            SPList library = app.Sites[0].RootWeb.Lists["Hybrid Profiler Pictures"];
+            XDocument config = TestFarm.WebConfig(app);
+            Assert.Equal(library.ID.ToString(), Value(config, "configuration/appSettings/add[@key='HybridProvider_PictureLibraryGUID']", "value"));
+            Assert.Equal("HybridProfiler", Value(config, "configuration/system.web/profile", "defaultProvider"));
+            Assert.Equal("Catalyst.SharePoint.Profiles.HybridProfiler", Value(config, "configuration/system.web/profile/providers/add[@name='HybridProfiler']", "type"));
+            Assert.Equal("IsRequired=False;IsSQL=False;", Value(config, "configuration/system.web/profile/properties/add[@name='title']", "customProviderData"));
+            Assert.Equal("false", Value(config, "configuration/system.web/identity", "impersonate"));
+            string patched = System.IO.File.ReadAllText(userPage);
+            Assert.StartsWith("<%@ Assembly Name=\"" + typeof(Catalyst.SharePoint.Profiles.Feature).Assembly.FullName, patched);
+            Assert.Contains("</table><script", patched);
+            Assert.Equal(1, Catalyst.SharePoint.Authentication.FeatureHelpers.GetNumWebAppsFeatureIsInstalledOn("HybridProfiler"));
+
+            TestFarm.WriteSettings(settings);
+            app.Features.Remove(definition.Id, false);
+            Assert.Empty(app.Sites[0].RootWeb.Lists.Cast<SPList>().Where(l => l.Title == "Hybrid Profiler Pictures"));
+            config = TestFarm.WebConfig(app);
+            Assert.Null(config.XPathSelectElement("configuration/appSettings/add"));
+            Assert.Null(config.XPathSelectElement("configuration/system.web/profile/properties/add"));
+            Assert.Equal("true", Value(config, "configuration/system.web/identity", "impersonate"));
+            Assert.Equal(original, System.IO.File.ReadAllText(userPage));
+        }
+
+        [Fact]
+        public void AjaxFeatureAddsAndRemovesAjaxInEveryZone()
+        {
+            SPWebApplication app = TestFarm.NewFarm();
+            SPFeatureDefinition definition = TestFarm.InstallFeature("AJAXInstaller");
+
+            app.Features.Add(definition.Id);
+            XDocument config = TestFarm.WebConfig(app);
+            Assert.Equal(6, config.XPathSelectElements("configuration/system.web/compilation/assemblies/add").Count());
+            Assert.Equal(new[] { "*.asmx", "*_AppService.axd", "ScriptResource.axd" }, config.XPathSelectElements("configuration/system.web/httpHandlers/add").Select(e => (string)e.Attribute("path")));
+            Assert.NotNull(config.XPathSelectElement("configuration/system.web/httpModules/add[@name='ScriptModule']"));
+            Assert.Equal(2, config.XPathSelectElements("configuration/system.web/pages/controls/add[@tagPrefix='asp']").Count());
+            Assert.Equal(2, config.Descendants(XName.Get("bindingRedirect", "urn:schemas-microsoft-com:asm.v1")).Count());
+
+            app.Features.Remove(definition.Id, false);
+            config = TestFarm.WebConfig(app);
+            Assert.Empty(config.XPathSelectElements("configuration/system.web/compilation/assemblies/add"));
+            Assert.Empty(config.XPathSelectElements("configuration/system.web/httpHandlers/add"));
+            Assert.Empty(config.XPathSelectElements("configuration/system.web/pages/controls/add"));
+            Assert.Empty(config.Descendants(XName.Get("bindingRedirect", "urn:schemas-microsoft-com:asm.v1")));
+        }
     }
 }

@@ -24,6 +24,8 @@ namespace Catalyst.SharePoint.Tests
             AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
             AppDomain.CurrentDomain.SetData(".hostingVirtualPath", "/");
             AppDomain.CurrentDomain.SetData(".hostingInstallDir", Path.GetDirectoryName(typeof(object).Assembly.Location));
+            // Under MONO_IOMAP C:\X.xml is the file X.xml of a folder "C:" in the working folder.
+            Directory.CreateDirectory("C:");
         }
     }
 }

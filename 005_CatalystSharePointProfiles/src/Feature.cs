@@ -187,6 +187,8 @@ namespace Catalyst.SharePoint.Profiles
             }
             else
             {
+                // Activation's "false" is taken out first, or its higher sequence would win over "true".
+                FeatureHelpers.RemoveMod(app, FeatureHelpers.BuildModification("impersonate", "configuration/system.web/identity", "false", SPWebConfigModification.SPWebConfigModificationType.EnsureAttribute, ref id), false);
                 FeatureHelpers.AddMod(app, FeatureHelpers.BuildModification("impersonate", "configuration/system.web/identity", "true", SPWebConfigModification.SPWebConfigModificationType.EnsureAttribute, ref id));
             }
             FeatureHelpers.ApplyMods(app);
@@ -201,7 +203,7 @@ namespace Catalyst.SharePoint.Profiles
                 foreach (string path in FeatureHelpers.GetWebDotConfigPathsForApp(app))
                 {
                     // Only the default zone's config file holds the library id.
-                    if (path.Replace(@"\web.config", string.Empty).Equals(app.GetIisSettingsWithFallback(SPUrlZone.Default).Path.ToString()))
+                    if (path.Replace(Path.DirectorySeparatorChar + "web.config", string.Empty).Equals(app.GetIisSettingsWithFallback(SPUrlZone.Default).Path.ToString()))
                     {
                         using (StreamReader reader = new StreamReader(path))
                         {

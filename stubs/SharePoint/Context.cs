@@ -97,6 +97,15 @@ namespace Microsoft.SharePoint.WebControls
 
 namespace Microsoft.SharePoint.Utilities
 {
+    public static class SPUtility
+    {
+        /// <summary>A folder of the farm's SharePoint "12" folder, such as TEMPLATE.</summary>
+        public static string GetGenericSetupPath(string subDirectory)
+        {
+            return System.IO.Path.Combine(Administration.SPFarm.Local.HivePath, subDirectory.Replace('\\', '/'));
+        }
+    }
+
     public static class SPHttpUtility
     {
         /// <summary>The text made safe to stand inside a JavaScript string literal.</summary>
