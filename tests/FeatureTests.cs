@@ -113,7 +113,7 @@ namespace Catalyst.SharePoint.Tests
 
             TestFarm.WriteSettings(settings);
             app.Features.Remove(definition.Id, false);
-            Assert.Empty(app.Sites[0].RootWeb.Lists.Cast<SPList>().Where(l => l.Title == "Hybrid Profiler Pictures"));
+            Assert.DoesNotContain(app.Sites[0].RootWeb.Lists, l => l.Title == "Hybrid Profiler Pictures");
             config = TestFarm.WebConfig(app);
             Assert.Null(config.XPathSelectElement("configuration/appSettings/add"));
             Assert.Null(config.XPathSelectElement("configuration/system.web/profile/properties/add"));

@@ -17,7 +17,7 @@ namespace Catalyst.SharePoint.Tests
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
-        public static void NewRequest()
+        internal static void NewRequest()
         {
             HttpContext.Current = new HttpContext(new HttpRequest(string.Empty, "http://127.0.0.1:8080/", string.Empty), new HttpResponse(TextWriter.Null));
         }

@@ -32,8 +32,9 @@ namespace Catalyst.SharePoint.Profiles
             {
                 SettingsProperty property1 = new SettingsProperty(settings.Name);
                 property1.DefaultValue = settings.DefaultValue;
-                // An unresolvable type name falls back to string rather than failing.
-                property1.PropertyType = System.Type.GetType(settings.Type);
+                // A type of the site's own assemblies may be named without its assembly. An
+                // unresolvable type name falls back to string rather than failing.
+                property1.PropertyType = System.Type.GetType(settings.Type) ?? System.Web.Compilation.BuildManager.GetType(settings.Type, false);
                 if (property1.PropertyType == null)
                 {
                     property1.PropertyType = typeof(string);

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Catalyst.SharePoint.Web.PictureControl, Catalyst.SharePoint.Web" %>

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace HybridProviderInstaller
+{
+    /// <summary>
+    /// The installer's start: App.xaml opens Installer.xaml.
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
