@@ -27,7 +27,7 @@ cat > "C:/HybridProviderSettings.xml" <<EOF
   <ServerURL>http://127.0.0.1:8080</ServerURL>
   <MinRequiredPasswordLength>7</MinRequiredPasswordLength>
   <MinRequiredNonAlphanumericCharacters>1</MinRequiredNonAlphanumericCharacters>
-  <EnablePasswordRetrieval>true</EnablePasswordRetrieval>
+  <EnablePasswordRetrieval>false</EnablePasswordRetrieval>
   <EnablePasswordReset>true</EnablePasswordReset>
   <RequiresUniqueEmail>true</RequiresUniqueEmail>
   <RequiresQuestionAndAnswer>true</RequiresQuestionAndAnswer>
@@ -70,18 +70,21 @@ for feature in HybridProvider HybridRoller AJAXInstaller HybridProfiler; do
   mono 12/bin/stsadm.exe -o activatefeature -filename "$feature\\Feature.xml" -url "http://127.0.0.1:8080"
 done
 
+# The site collection's administrator: the directory account bwhite.
+mono 12/bin/stsadm.exe -o siteowner -url "http://127.0.0.1:8080" -ownerlogin "HybridProvider:bwhite"
+
 # The site: SharePoint serves _layouts from TEMPLATE\LAYOUTS in every web application; the web
 # parts' pages and user controls stand in a folder of their own.
 ln -s "$state/12/TEMPLATE/LAYOUTS" wss/80/_layouts
 mkdir -p wss/80/WebParts/UserControls
 cp "$root"/008_CatalystSharePointWebParts/src/*.aspx wss/80/WebParts/
 cp "$root"/008_CatalystSharePointWebParts/src/UserControls/*.ascx wss/80/WebParts/UserControls/
-cp "$root/008_CatalystSharePointWebParts/ForgotPasswordBody.txt" wss/80/
+cp "$root/008_CatalystSharePointWebParts/ForgotPasswordBody.txt" "$root/stubs/SharePoint/default.aspx" wss/80/
 # Settings of this site that no feature writes: the database stand-in's provider, the web parts'
-# settings, mail to a pickup folder, and sign-in for everything but the sign-in pages.
+# settings, mail (to the mail server stand-in, which keeps it in the pickup folder), and sign-in for everything but the sign-in pages.
 perl -0pi -e 's|</appSettings>|<add key="SiteNamesToIgnore" value="" /><add key="GroupNamesToIgnore" value="Everyone;Clients;Employees" /><add key="ClientTemplate" value="DEFAULT" /><add key="ProjectTemplate" value="DEFAULT" /></appSettings>|' wss/80/web.config
 perl -0pi -e 's|<system.web>|<system.web><authorization><deny users="?" /></authorization>|' wss/80/web.config
-perl -0pi -e "s|</configuration>|<system.data><DbProviderFactories><remove invariant=\"SqlServerStandIn\" /><add name=\"SQL Server stand-in\" invariant=\"SqlServerStandIn\" description=\"Npgsql for the ASP.NET SQL providers\" type=\"SqlServerStandIn.ProviderFactory, SqlServerStandIn\" /></DbProviderFactories></system.data><system.net><mailSettings><smtp deliveryMethod=\"SpecifiedPickupDirectory\" from=\"webadmin\@portal.example\"><specifiedPickupDirectory pickupDirectoryLocation=\"$state/mail\" /></smtp></mailSettings></system.net><location path=\"WebParts/UserLogin.aspx\"><system.web><authorization><allow users=\"*\" /></authorization></system.web></location><location path=\"ScriptResource.axd\"><system.web><authorization><allow users=\"*\" /></authorization></system.web></location><location path=\"WebResource.axd\"><system.web><authorization><allow users=\"*\" /></authorization></system.web></location></configuration>|" wss/80/web.config
+perl -0pi -e "s|</configuration>|<system.data><DbProviderFactories><remove invariant=\"SqlServerStandIn\" /><add name=\"SQL Server stand-in\" invariant=\"SqlServerStandIn\" description=\"Npgsql for the ASP.NET SQL providers\" type=\"SqlServerStandIn.ProviderFactory, SqlServerStandIn\" /></DbProviderFactories></system.data><system.net><mailSettings><smtp from=\"webadmin\@portal.example\"><network host=\"127.0.0.1\" port=\"2525\" /></smtp></mailSettings></system.net><location path=\"WebParts/UserLogin.aspx\"><system.web><authorization><allow users=\"*\" /></authorization></system.web></location><location path=\"ScriptResource.axd\"><system.web><authorization><allow users=\"*\" /></authorization></system.web></location><location path=\"WebResource.axd\"><system.web><authorization><allow users=\"*\" /></authorization></system.web></location></configuration>|" wss/80/web.config
 
 mkdir -p nginx
 cat > nginx/nginx.conf <<EOF
@@ -106,6 +109,8 @@ http {
     }
 }
 EOF
+nohup python3 "$root/stubs/Mail/smtp-pickup.py" "$state/mail" 2525 > mail.log 2>&1 &
+echo $! > mail.pid
 nohup fastcgi-mono-server4 /applications=/:"$state/wss/80/" /socket=tcp:127.0.0.1:9000 > fastcgi.log 2>&1 &
 echo $! > fastcgi.pid
 nginx -c "$state/nginx/nginx.conf"

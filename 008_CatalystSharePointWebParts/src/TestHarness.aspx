@@ -8,7 +8,11 @@
         base.OnInit(e);
         string name = Request.QueryString["Control"];
         if (Array.IndexOf(UserControls, name) != -1)
-            phControl.Controls.Add(LoadControl("UserControls/" + name + ".ascx"));
+        {
+            Control control = LoadControl("UserControls/" + name + ".ascx");
+            control.ID = name;
+            phControl.Controls.Add(control);
+        }
     }
 </script>
 <!DOCTYPE html PUBLIC "-//W3C//DTD XHTML 1.0 Transitional//EN" "http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd">

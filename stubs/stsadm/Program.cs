@@ -1,6 +1,7 @@
 // Stand-in for SharePoint's command line tool stsadm.exe, with the operations the installer runs:
 //   stsadm -o installfeature|uninstallfeature -filename NAME\Feature.xml [-force]
 //   stsadm -o activatefeature|deactivatefeature -filename NAME\Feature.xml -url URL [-force]
+//   stsadm -o siteowner -url URL -ownerlogin LOGIN (the site collection's administrator)
 // The manifest is read under the farm's TEMPLATE\FEATURES folder; the feature's receiver is loaded
 // from this program's folder, which stands in for the GAC.
 using System;
@@ -29,11 +30,17 @@ namespace Stsadm
                 string operation = options.ContainsKey("o") ? options["o"].ToLowerInvariant() : string.Empty;
                 string manifest = options.ContainsKey("filename") ? options["filename"] : null;
                 bool force = options.ContainsKey("force");
-                if (manifest == null)
+                if (manifest == null && operation != "siteowner")
                     throw new ArgumentException("Missing required argument: filename.");
 
                 switch (operation)
                 {
+                    case "siteowner":
+                        SPWeb root = new SPSite(Url(options)).RootWeb;
+                        root.SiteUsers.Add(options["ownerlogin"], string.Empty, options["ownerlogin"], string.Empty);
+                        root.SiteUsers[options["ownerlogin"]].IsSiteAdmin = true;
+                        root.Update();
+                        break;
                     case "installfeature":
                         SPFarm.Local.FeatureDefinitions.Add(manifest, Guid.Empty, force);
                         break;

@@ -51,7 +51,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
                     // Build Email
                     MailDefinition md = new MailDefinition();
 
-                    md.BodyFileName = "/ForgotPasswordBody.txt";
+                    md.BodyFileName = "~/ForgotPasswordBody.txt";
                     md.Subject = "Catalyst Connect - Password Changed";
                     md.IsBodyHtml = true;
                     md.From = "webadmin@portal.example";
