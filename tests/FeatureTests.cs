@@ -44,6 +44,7 @@ namespace Catalyst.SharePoint.Tests
                 Assert.Equal("http://127.0.0.1:8080", Value(config, "configuration/appSettings/add[@key='HybridProvider_ApplicationName']", "value"));
                 Assert.Equal("cn=svc-sharepoint,dc=example,dc=com", Value(config, "configuration/appSettings/add[@key='ADDomainBlackslashUsername']", "value"));
                 Assert.Equal("HybridProvider", Value(config, "configuration/system.web/membership", "defaultProvider"));
+                Assert.Equal("SHA1", Value(config, "configuration/system.web/membership", "hashAlgorithmType"));
                 Assert.Equal("8", Value(config, "configuration/system.web/membership/providers/add[@name='HybridProvider']", "minRequiredPasswordLength"));
                 Assert.Equal("Hashed", Value(config, "configuration/system.web/membership/providers/add[@name='HybridProvider']", "passwordFormat"));
                 Assert.NotNull(config.XPathSelectElement("configuration/system.web/compilation/assemblies/add[@assembly='" + typeof(HybridProvider).Assembly.FullName + "']"));

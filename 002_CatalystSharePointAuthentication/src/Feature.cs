@@ -55,6 +55,9 @@ namespace Catalyst.SharePoint.Authentication
             FeatureHelpers.BuildAppSetting("ADPassword", settings.ADPassword, app, trueToAddFalseToRemove, ref id, true);
 
             FeatureHelpers.AddOrRemoveMod(app, "defaultProvider", "configuration/system.web/membership", "HybridProvider", SPWebConfigModification.SPWebConfigModificationType.EnsureAttribute, ref id, trueToAddFalseToRemove, true);
+            // Passwords are hashed with SHA1 whatever the machine key, so that HybridProvider sets
+            // them as the SQL store checks them.
+            FeatureHelpers.AddOrRemoveMod(app, "hashAlgorithmType", "configuration/system.web/membership", "SHA1", SPWebConfigModification.SPWebConfigModificationType.EnsureAttribute, ref id, trueToAddFalseToRemove, true);
             // Passwords that can be retrieved can't be hashed, so they are kept encrypted.
             FeatureHelpers.AddOrRemoveMod(app, "add[@name='HybridProvider']", "configuration/system.web/membership/providers",
                 string.Format("<add name=\"HybridProvider\" type=\"{0}\" passwordFormat=\"{1}\" minRequiredPasswordLength=\"{2}\" minRequiredNonalphanumericCharacters=\"{3}\" enablePasswordRetrieval=\"{4}\" enablePasswordReset=\"{5}\" requiresUniqueEmail=\"{6}\" requiresQuestionAndAnswer=\"{7}\" passwordStrengthRegularExpression=\"{8}\" />",

@@ -1,6 +1,5 @@
 using System;
 using System.Text.RegularExpressions;
-using System.Web;
 using Microsoft.SharePoint;
 
 namespace Catalyst.SharePoint.Utilities
@@ -43,7 +42,8 @@ namespace Catalyst.SharePoint.Utilities
         }
 
         /// <summary>
-        /// The text, HTML-encoded, as a caption coloured by its type.
+        /// The text as a caption coloured by its type; it may hold markup (a link to a new site),
+        /// so callers encode what came from outside.
         /// </summary>
         public static string SetText(string text, CaptionType type)
         {
@@ -56,7 +56,7 @@ namespace Catalyst.SharePoint.Utilities
                 case CaptionType.Completion: colour = "#008000"; break;
                 default: colour = "#000080"; break;
             }
-            return string.Format("<span class=\"caption-{0}\" style=\"color:{1}\">{2}</span>", type.ToString().ToLower(), colour, HttpUtility.HtmlEncode(text));
+            return string.Format("<span class=\"caption-{0}\" style=\"color:{1}\">{2}</span>", type.ToString().ToLower(), colour, text);
         }
 
         /// <summary>

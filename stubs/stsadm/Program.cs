@@ -37,7 +37,8 @@ namespace Stsadm
                 {
                     case "siteowner":
                         SPWeb root = new SPSite(Url(options)).RootWeb;
-                        root.SiteUsers.Add(options["ownerlogin"], string.Empty, options["ownerlogin"], string.Empty);
+                        string login = options["ownerlogin"];
+                        root.SiteUsers.Add(login, string.Empty, login.Substring(login.LastIndexOfAny(new[] { ':', '\\' }) + 1), string.Empty);
                         root.SiteUsers[options["ownerlogin"]].IsSiteAdmin = true;
                         root.Update();
                         break;

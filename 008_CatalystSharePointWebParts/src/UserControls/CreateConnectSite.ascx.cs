@@ -349,13 +349,13 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                     foreach(SPUser admin in root.SiteAdministrators)
                         admins.Add(admin.Name);
                 }
-                MembershipUserCollection users = provider.GetAllUsers(HybridProvider.ProviderType.Membership);
+                MembershipUserCollection users = provider.GetAllUsers(HybridProvider.ProviderType.AD);
                 foreach (MembershipUser user in users) {
                     if (admins.Contains(user.UserName))
                         continue;
                     ddlConsultants.Items.Add(new ListItem(user.UserName, user.Email));
                 }
-                users = provider.GetAllUsers(HybridProvider.ProviderType.AD);
+                users = provider.GetAllUsers(HybridProvider.ProviderType.Membership);
                 foreach (MembershipUser user in users) {
                     if (admins.Contains(user.UserName))
                         continue;
