@@ -111,7 +111,18 @@ http {
 EOF
 nohup python3 "$root/stubs/Mail/smtp-pickup.py" "$state/mail" 2525 > mail.log 2>&1 &
 echo $! > mail.pid
-nohup fastcgi-mono-server4 /applications=/:"$state/wss/80/" /socket=tcp:127.0.0.1:9000 > fastcgi.log 2>&1 &
+# fastcgi-mono-server4 runs from a copy whose configuration keeps the process alive when a thread
+# fails: Mono's LDAP client throws on a background thread when a connection closes under it.
+mkdir -p fastcgi
+cp /usr/lib/mono/4.5/fastcgi-mono-server4.exe fastcgi/
+cat > fastcgi/fastcgi-mono-server4.exe.config <<EOF
+<?xml version="1.0" encoding="utf-8"?>
+<configuration>
+  <dllmap dll="fpm_helper" target="libfpm_helper.so" />
+  <runtime><legacyUnhandledExceptionPolicy enabled="1" /></runtime>
+</configuration>
+EOF
+nohup mono fastcgi/fastcgi-mono-server4.exe /applications=/:"$state/wss/80/" /socket=tcp:127.0.0.1:9000 > fastcgi.log 2>&1 &
 echo $! > fastcgi.pid
 nginx -c "$state/nginx/nginx.conf"
 for _ in $(seq 120); do

@@ -150,7 +150,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                                             "There are all the users who have access to the " + txtProjectName.Text + " Connect! Project Site.");
                                     SPRoleAssignment ev2 = new SPRoleAssignment(everything.SiteGroups[txtProjectName.Text + "_Everyone"]);
                                     ev2.RoleDefinitionBindings.Add(everything.RoleDefinitions["Read"]);
-                                    everything.RoleAssignments.Add(ev2);
+                                    members.RoleAssignments.Add(ev2);
                                     // Add Users to Groups
                                     if (chkInheritPermissions.Checked) {
                                         foreach (ListItem li in cblClientUsers.Items) {

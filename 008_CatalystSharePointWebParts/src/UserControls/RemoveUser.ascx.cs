@@ -74,7 +74,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
                         return;
                     }
                     else
-                        userName = ddlClients.SelectedValue;
+                        userName = string.Format("hybridprovider:{0}", ddlClients.SelectedItem.Text);
                 }
                 else
                 {
@@ -84,7 +84,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
                         return;
                     }
                     else
-                        userName = ddlConsultants.SelectedValue;
+                        userName = string.Format("hybridprovider:{0}", ddlConsultants.SelectedItem.Text);
                 }
                 using (SPSite site = SharePointHelpers.NewSite())
                 {
