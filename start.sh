@@ -122,7 +122,9 @@ cat > fastcgi/fastcgi-mono-server4.exe.config <<EOF
   <runtime><legacyUnhandledExceptionPolicy enabled="1" /></runtime>
 </configuration>
 EOF
-nohup mono fastcgi/fastcgi-mono-server4.exe /applications=/:"$state/wss/80/" /socket=tcp:127.0.0.1:9000 > fastcgi.log 2>&1 &
+# Mono 6.8 now and then crashes in a thread abort (Response.Redirect): like IIS with a failed worker
+# process, the loop starts the server again.
+setsid nohup bash -c 'while :; do mono fastcgi/fastcgi-mono-server4.exe /applications=/:"$0/wss/80/" /socket=tcp:127.0.0.1:9000; sleep 0.2; done' "$state" >> fastcgi.log 2>&1 &
 echo $! > fastcgi.pid
 nginx -c "$state/nginx/nginx.conf"
 for _ in $(seq 120); do
