@@ -32,7 +32,7 @@ namespace Catalyst.SharePoint.Tests
 
         public SiteClient Get(string path)
         {
-            return Send(new HttpRequestMessage(HttpMethod.Get, path.StartsWith("http") ? path : Site + path));
+            return Send(HttpMethod.Get, path.StartsWith("http") ? path : Site + path, null);
         }
 
         /// <summary>Posts the page's form: its inputs, checked boxes and selected options, then the fields given.</summary>
@@ -43,7 +43,7 @@ namespace Catalyst.SharePoint.Tests
                 data[fields[i]] = fields[i + 1];
             // FormUrlEncodedContent refuses values past 65519 characters, which a long list's view state passes.
             string body = string.Join("&", data.Select(d => WebUtility.UrlEncode(d.Key) + "=" + WebUtility.UrlEncode(d.Value)));
-            return Send(new HttpRequestMessage(HttpMethod.Post, Url) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded") });
+            return Send(HttpMethod.Post, Url, body);
         }
 
         /// <summary>A postback that a link, or a control with AutoPostBack, raises.</summary>
@@ -57,12 +57,23 @@ namespace Catalyst.SharePoint.Tests
             return Get(page).Submit("logLogin$UserName", user, "logLogin$Password", password, "logLogin$LoginButton", "Log In");
         }
 
-        /// <summary>A new SQL account made through the sign-up control, signed in as the administrator bwhite.</summary>
+        /// <summary>A browser signed in as the site collection's administrator, the directory account bwhite.</summary>
+        public static SiteClient AsAdmin()
+        {
+            return new SiteClient().SignIn("bwhite", "bwhite-Pass1!");
+        }
+
+        public static string NewName(string prefix)
+        {
+            return prefix + Guid.NewGuid().ToString("N").Substring(0, 6);
+        }
+
+        /// <summary>A new SQL account made through the sign-up control, signed in as the administrator.</summary>
         public static string SignUp(string prefix, string password = "Start-Pass1!")
         {
-            string name = prefix + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string name = NewName(prefix);
             const string step = "CreateUsers$cuwUser$ctl02$";
-            new SiteClient().SignIn("bwhite", "bwhite-Pass1!").Get(Harness + "CreateUsers").Submit(
+            AsAdmin().Get(Harness + "CreateUsers").Submit(
                 step + "UserName", name, step + "Password", password, step + "ConfirmPassword", password,
                 step + "Email", name + "@client.example", step + "Question", "Colour?", step + "Answer", "blue",
                 "CreateUsers$cuwUser$CustomNavigationTemplateContainerID0$StepNextButtonButton", "Create User");
@@ -95,29 +106,29 @@ namespace Catalyst.SharePoint.Tests
             return new[] { box.Groups[2].Value, box.Groups[3].Success ? box.Groups[3].Value : "on" };
         }
 
-        private SiteClient Send(HttpRequestMessage request)
+        private SiteClient Send(HttpMethod method, string url, string form)
         {
-            HttpResponseMessage response = _http.SendAsync(Copy(request)).Result;
-            Html = response.Content.ReadAsStringAsync().Result;
+            HttpResponseMessage response = Request(method, url, form);
             // Mono's host now and then fails a request that ends in Response.Redirect: with "Unable to reset
             // abort", or by crashing, until start.sh's loop starts it again. A browser's user would send it again.
             if ((int)response.StatusCode >= 502 || Html.Contains("Unable to reset abort"))
             {
                 for (int i = 0; i < 100 && (int)_http.GetAsync(Site + "/UserLogin.aspx").Result.StatusCode != 200; i++)
                     System.Threading.Thread.Sleep(200);
-                response = _http.SendAsync(Copy(request)).Result;
-                Html = response.Content.ReadAsStringAsync().Result;
+                response = Request(method, url, form);
             }
             Url = response.RequestMessage.RequestUri.ToString();
             return this;
         }
 
-        private static HttpRequestMessage Copy(HttpRequestMessage request)
+        private HttpResponseMessage Request(HttpMethod method, string url, string form)
         {
-            HttpRequestMessage copy = new HttpRequestMessage(request.Method, request.RequestUri);
-            if (request.Content != null)
-                copy.Content = new ByteArrayContent(request.Content.ReadAsByteArrayAsync().Result) { Headers = { ContentType = request.Content.Headers.ContentType } };
-            return copy;
+            HttpRequestMessage request = new HttpRequestMessage(method, url);
+            if (form != null)
+                request.Content = new StringContent(form, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded");
+            HttpResponseMessage response = _http.SendAsync(request).Result;
+            Html = response.Content.ReadAsStringAsync().Result;
+            return response;
         }
 
         private static Dictionary<string, string> FormValues(string html)

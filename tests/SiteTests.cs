@@ -11,19 +11,6 @@ namespace Catalyst.SharePoint.Tests
     /// <summary>Each screen of the running site (start.sh), used over HTTP as a person would.</summary>
     public class SiteTests
     {
-        private const string Admin = "bwhite";
-        private const string AdminPassword = "bwhite-Pass1!";
-
-        private static SiteClient AsAdmin()
-        {
-            return new SiteClient().SignIn(Admin, AdminPassword);
-        }
-
-        private static string NewName(string prefix)
-        {
-            return prefix + Guid.NewGuid().ToString("N").Substring(0, 6);
-        }
-
         /// <summary>A client site made with the Create Connect Site control, with one consultant and the clients given (Contribute).</summary>
         private static SiteClient CreateClientSite(SiteClient admin, string title, params string[] clients)
         {
@@ -94,12 +81,12 @@ namespace Catalyst.SharePoint.Tests
         [Fact]
         public void CreateUserAddsNewAndExistingAccountsToASiteAndResetsAClientsPassword()
         {
-            string site = NewName("Create");
+            string site = SiteClient.NewName("Create");
             string client = SiteClient.SignUp("existing");
-            SiteClient admin = CreateClientSite(AsAdmin(), site, client).Submit("CreateConnectSite$btnCreateSite", "Create Site");
+            SiteClient admin = CreateClientSite(SiteClient.AsAdmin(), site, client).Submit("CreateConnectSite$btnCreateSite", "Create Site");
             const string c = "CreateUser$";
 
-            string newcomer = NewName("new");
+            string newcomer = SiteClient.NewName("new");
             admin.Get(SiteClient.Harness + "CreateUser").PostBack(c + "chkCreateNewUser", c + "chkCreateNewUser", "on");
             admin.Submit(c + "btnCreateUser", "Create User");
             Assert.Contains("Please enter the User Name.", admin.Captions);
@@ -129,7 +116,7 @@ namespace Catalyst.SharePoint.Tests
             string quiet = SiteClient.SignUp("quiet");
             string mailed = SiteClient.SignUp("mailed");
             const string c = "ResetPassword$";
-            SiteClient admin = AsAdmin().Get(SiteClient.Harness + "ResetPassword");
+            SiteClient admin = SiteClient.AsAdmin().Get(SiteClient.Harness + "ResetPassword");
 
             admin.Submit(c + "ddlUsers", quiet + "@client.example", c + "txtPassword", string.Empty, c + "btnOK", "OK");
             Assert.Contains("Please specify a Password.", admin.Captions);
@@ -147,9 +134,9 @@ namespace Catalyst.SharePoint.Tests
         [Fact]
         public void RemoveUserTakesAClientOutOfGroupsAndDeletesTheAccount()
         {
-            string site = NewName("Remove");
+            string site = SiteClient.NewName("Remove");
             string client = SiteClient.SignUp("leaving");
-            SiteClient admin = CreateClientSite(AsAdmin(), site, client).Submit("CreateConnectSite$btnCreateSite", "Create Site");
+            SiteClient admin = CreateClientSite(SiteClient.AsAdmin(), site, client).Submit("CreateConnectSite$btnCreateSite", "Create Site");
             const string r = "RemoveUser$";
 
             admin.Get(SiteClient.Harness + "RemoveUser").PostBack(r + "rdoClients", r + "UserType", "rdoClients");
@@ -168,10 +155,10 @@ namespace Catalyst.SharePoint.Tests
         [Fact]
         public void CreateConnectSiteMakesAClientSiteWithItsGroupsAndAProjectSite()
         {
-            string plain = NewName("Plain");
-            string withProject = NewName("Project");
+            string plain = SiteClient.NewName("Plain");
+            string withProject = SiteClient.NewName("Project");
             string client = SiteClient.SignUp("member");
-            SiteClient admin = AsAdmin().Get(SiteClient.Harness + "CreateConnectSite").Submit("CreateConnectSite$btnCreateSite", "Create Site");
+            SiteClient admin = SiteClient.AsAdmin().Get(SiteClient.Harness + "CreateConnectSite").Submit("CreateConnectSite$btnCreateSite", "Create Site");
             Assert.Contains("Please enter a name for the Client.", admin.Captions);
 
             CreateClientSite(admin, plain, client).Submit("CreateConnectSite$btnCreateSite", "Create Site");
@@ -183,7 +170,7 @@ namespace Catalyst.SharePoint.Tests
             Assert.Empty(web.Webs);
 
             CreateClientSite(admin, withProject, client).PostBack("CreateConnectSite$chkProject", "CreateConnectSite$chkProject", "on");
-            string launch = NewName("Launch");
+            string launch = SiteClient.NewName("Launch");
             admin.Submit("CreateConnectSite$txtProjectName", launch, "CreateConnectSite$chkInheritPermissions", "on", "CreateConnectSite$btnCreateSite", "Create Site");
             SPWeb project = SiteFarm.Web(withProject).Webs.Single();
             Assert.Equal(launch, project.Title);
@@ -194,9 +181,9 @@ namespace Catalyst.SharePoint.Tests
         [Fact]
         public void DeleteConnectSiteRemovesTheSiteItsSubSitesAndTheirGroups()
         {
-            string site = NewName("Gone");
-            SiteClient admin = CreateClientSite(AsAdmin(), site).PostBack("CreateConnectSite$chkProject", "CreateConnectSite$chkProject", "on");
-            string project = NewName("Sub");
+            string site = SiteClient.NewName("Gone");
+            SiteClient admin = CreateClientSite(SiteClient.AsAdmin(), site).PostBack("CreateConnectSite$chkProject", "CreateConnectSite$chkProject", "on");
+            string project = SiteClient.NewName("Sub");
             admin.Submit("CreateConnectSite$txtProjectName", project, "CreateConnectSite$chkInheritPermissions", "on", "CreateConnectSite$btnCreateSite", "Create Site");
             Assert.NotNull(SiteFarm.Web(project));
 
@@ -210,13 +197,13 @@ namespace Catalyst.SharePoint.Tests
         [Fact]
         public void ManageProjectsCreatesProjectsAndChangesTheirUsers()
         {
-            string site = NewName("Manage");
+            string site = SiteClient.NewName("Manage");
             string fay = SiteClient.SignUp("fay");
             string gus = SiteClient.SignUp("gus");
-            SiteClient admin = CreateClientSite(AsAdmin(), site, fay, gus).Submit("CreateConnectSite$btnCreateSite", "Create Site");
+            SiteClient admin = CreateClientSite(SiteClient.AsAdmin(), site, fay, gus).Submit("CreateConnectSite$btnCreateSite", "Create Site");
             const string m = "ManageProjects$";
-            string chosen = NewName("Chosen");
-            string inherited = NewName("Inherited");
+            string chosen = SiteClient.NewName("Chosen");
+            string inherited = SiteClient.NewName("Inherited");
 
             admin.Get(SiteClient.Harness + "ManageProjects").PostBack(m + "ddlClients", m + "ddlClients", admin.Options(m + "ddlClients")[site]);
             admin.PostBack(m + "chkCreateNewProject", m + "chkCreateNewProject", "on");
