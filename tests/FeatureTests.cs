@@ -54,6 +54,8 @@ namespace Catalyst.SharePoint.Tests
             Assert.Equal("/UserLogin.aspx", Value(site, "configuration/system.web/authentication/forms", "loginUrl"));
             Assert.Equal("Windows", Value(TestFarm.WebConfig(app.GetCentralAdminWebApp()), "configuration/system.web/authentication", "mode"));
 
+            // Deactivation needs no settings file: the entries are taken out by name.
+            System.IO.File.Delete(@"C:\HybridProviderSettings.xml");
             app.Features.Remove(definition.Id, false);
             site = TestFarm.WebConfig(app);
             Assert.Null(site.XPathSelectElement("configuration/connectionStrings/add[@name='HybridProvider_SQLServer']"));
@@ -85,6 +87,7 @@ namespace Catalyst.SharePoint.Tests
             Assert.Null(Value(config, "configuration/system.web/roleManager", "defaultProvider"));
             Assert.Null(config.XPathSelectElement("configuration/system.web/roleManager/providers/add"));
             Assert.Null(config.XPathSelectElement("configuration/appSettings/add"));
+            Assert.Equal(string.Empty, SPFarm.Local.Services.GetValue<SPWebService>().WebApplications[0].GetIisSettingsWithFallback(SPUrlZone.Default).RoleManager);
         }
 
         [Fact]
@@ -112,7 +115,7 @@ namespace Catalyst.SharePoint.Tests
             Assert.Contains("</table><script", patched);
             Assert.Equal(1, Catalyst.SharePoint.Authentication.FeatureHelpers.GetNumWebAppsFeatureIsInstalledOn("HybridProfiler"));
 
-            TestFarm.WriteSettings(settings);
+            // Activation deleted the settings file: deactivation works from the farm.
             app.Features.Remove(definition.Id, false);
             Assert.DoesNotContain(app.Sites[0].RootWeb.Lists, l => l.Title == "Hybrid Profiler Pictures");
             config = TestFarm.WebConfig(app);

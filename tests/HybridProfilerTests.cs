@@ -24,7 +24,11 @@ namespace Catalyst.SharePoint.Tests
             string client = HybridProviderTests.NewClient(ProviderHelpers.NewProvider());
             HybridProfiler profiler = ProfileHelpers.NewProvider();
 
-            profiler.SetPropertyValues(ProfileHelpers.GetSharePointContext("HybridProvider:" + client), Values("DisplayName=Carla Client;Email=carla@client.example;", true));
+            // A directory property in the page's values is not among the SQL ones, and is left out.
+            SettingsPropertyValueCollection saved = Values("DisplayName=Carla Client;Email=carla@client.example;telephoneNumber=+1 555 0100;", true);
+            Assert.Null(saved["telephoneNumber"]);
+            profiler.SetPropertyValues(ProfileHelpers.GetSharePointContext("HybridProvider:" + client), saved);
+            Assert.Equal(typeof(Catalyst.SharePoint.Controls.StringControl), saved["DisplayName"].Property.PropertyType);
             SettingsPropertyValueCollection values = ProfileHelpers.GetPropertyValuesForUser("HybridProvider:" + client);
 
             Assert.Equal("Carla Client", values["DisplayName"].PropertyValue);
@@ -32,6 +36,15 @@ namespace Catalyst.SharePoint.Tests
             Assert.Null(values["telephoneNumber"]);
             Assert.Equal("Carla Client", ProfileHelpers.GetPropertyValueByDisplayName(values, "Display Name"));
             Assert.Equal(typeof(Catalyst.SharePoint.Controls.StringControl), values["DisplayName"].Property.PropertyType);
+        }
+
+        [Fact]
+        public void ConfiguredConnectionStringAndApplicationNameAreReplacedNotJoined()
+        {
+            HybridProfiler profiler = new HybridProfiler();
+            profiler.Initialize("HybridProfiler", new System.Collections.Specialized.NameValueCollection { { "connectionStringName", "LocalSqlServer" }, { "applicationName", "/" } });
+
+            Assert.Equal("http://127.0.0.1:8080", profiler.ApplicationName);
         }
 
         [Fact]

@@ -120,6 +120,7 @@ namespace Catalyst.SharePoint.Tests
 
             admin.Submit(c + "ddlUsers", quiet + "@client.example", c + "txtPassword", string.Empty, c + "btnOK", "OK");
             Assert.Contains("Please specify a Password.", admin.Captions);
+            Assert.Single(Regex.Matches(admin.Html, ">" + quiet + "</option>").Cast<Match>());
             admin.Submit(c + "ddlUsers", quiet + "@client.example", c + "txtPassword", "Quiet-Pass2!", c + "btnOK", "OK");
             Assert.Contains("The password for " + quiet + " was successfully changed.", admin.Captions);
             admin.Submit(c + "ddlUsers", mailed + "@client.example", c + "txtPassword", "Mailed-Pass3!", c + "chkEmail", "on", c + "btnOK", "OK");
@@ -163,6 +164,9 @@ namespace Catalyst.SharePoint.Tests
 
             CreateClientSite(admin, plain, client).Submit("CreateConnectSite$btnCreateSite", "Create Site");
             SPWeb web = SiteFarm.Web(plain);
+            Assert.Contains("<a href='" + web.Url + "'>" + plain + "</a>  ", admin.Captions);
+            // The message's markup comes from the created sites, never from the address.
+            Assert.DoesNotContain("<b>shown</b>", admin.Get(SiteClient.Harness + "CreateConnectSite&CreateText=%3Cb%3Eshown%3C%2Fb%3E").Html);
             Assert.True(web.HasUniqueRoleAssignments);
             Assert.Equal(new[] { "Contribute", "Design", "Everyone", "Full Control", "Read" }, web.Groups.Select(g => g.Name.Substring(plain.Length + 1)).OrderBy(g => g));
             Assert.True(SiteFarm.InGroup(plain + "_Full Control", "jsmith"));
@@ -170,12 +174,21 @@ namespace Catalyst.SharePoint.Tests
             Assert.Empty(web.Webs);
 
             CreateClientSite(admin, withProject, client).PostBack("CreateConnectSite$chkProject", "CreateConnectSite$chkProject", "on");
-            string launch = SiteClient.NewName("Launch");
+            string launch = SiteClient.NewName("Lancé");
             admin.Submit("CreateConnectSite$txtProjectName", launch, "CreateConnectSite$chkInheritPermissions", "on", "CreateConnectSite$btnCreateSite", "Create Site");
             SPWeb project = SiteFarm.Web(withProject).Webs.Single();
             Assert.Equal(launch, project.Title);
             Assert.True(SiteFarm.InGroup(launch + "_Contribute", client));
             Assert.Contains(project.Groups, g => g.Name == launch + "_Everyone");
+
+            // A client whose account went away is reported, with the site that was made.
+            string failing = SiteClient.NewName("Failing");
+            string gone = SiteClient.SignUp("gone");
+            CreateClientSite(admin, failing, gone);
+            Utilities.ProviderHelpers.NewProvider().DeleteUser(gone, true);
+            admin.Submit("CreateConnectSite$btnCreateSite", "Create Site");
+            Assert.Contains(admin.Captions, m => m.StartsWith("Unable to add user: " + gone));
+            Assert.Contains(admin.Captions, m => m.Contains(">" + failing + "</a>"));
         }
 
         [Fact]
@@ -269,6 +282,10 @@ namespace Catalyst.SharePoint.Tests
             {
                 ActiveDirectory.ADHelpers.SetProperties("mjones", new System.Collections.Generic.Dictionary<string, string> { { "telephoneNumber", "+1 555 0102" } });
             }
+
+            // The back link stays on this site.
+            Assert.Contains("<a id=\"lnkBack\" href=\"/\">", sql.Html);
+            Assert.Contains("<a id=\"lnkBack\" href=\"" + SiteClient.Site + "\">", sql.Get(page.Replace("%2F", "javascript%3Aalert(1)")).Html);
 
             // Someone else's profile is shown without its edit button.
             Assert.DoesNotMatch("display:\\s*none", Regex.Match(sql.Get(page).Html, "<input[^>]*id=\"btnEdit\"[^>]*>").Value);

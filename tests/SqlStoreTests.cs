@@ -58,37 +58,67 @@ namespace Catalyst.SharePoint.Tests
         }
 
         [Fact]
-        public void HybridRollerAnswersNullAndFalseOutsideARequest()
+        public void HybridRollerPassesOnErrorsAndAnswersFalseOutsideARequest()
         {
             HttpContext.Current = null;
             HybridRoller roller = new HybridRoller();
             roller.Initialize("HybridRoller", new NameValueCollection());
 
-            Assert.Null(roller.GetRolesForUser("jsmith"));
+            Assert.ThrowsAny<Exception>(() => roller.GetRolesForUser("jsmith"));
             Assert.False(roller.IsUserInRole("jsmith", "Developers"));
         }
 
+        /// <summary>Authorization's public HybridRoleProvider and Authentication's internal one from another version.</summary>
+        private static RoleProvider[] RoleProviders()
+        {
+            RoleProvider[] providers = { new HybridRoleProvider(), (RoleProvider)Activator.CreateInstance(typeof(Catalyst.SharePoint.Authentication.HybridProvider).Assembly.GetType("Catalyst.SharePoint.Authentication.HybridRoleProvider"), true) };
+            foreach (RoleProvider provider in providers)
+                provider.Initialize("HybridRoleProvider", new NameValueCollection());
+            return providers;
+        }
+
         [Fact]
-        public void HybridRoleProviderUsesTheSqlStoreWhenSharePointIsOff()
+        public void HybridRoleProvidersUseTheSqlStoreWhenSharePointIsOff()
         {
             HttpContext.Current = null;
-            HybridRoleProvider provider = new HybridRoleProvider();
-            provider.Initialize("HybridRoleProvider", new NameValueCollection());
-            string role = NewName("Project");
-            string user = NewName("member");
+            foreach (RoleProvider provider in RoleProviders())
+            {
+                string role = NewName("Project");
+                string user = NewName("member");
 
-            provider.CreateRole(role);
-            provider.AddUsersToRoles(new[] { user }, new[] { role });
-            Assert.True(provider.RoleExists(role));
-            Assert.True(provider.IsUserInRole(user, role));
-            Assert.Equal(new[] { role }, provider.GetRolesForUser(user));
-            Assert.Equal(new[] { user }, provider.GetUsersInRole(role));
-            Assert.Equal(new[] { user }, provider.FindUsersInRole(role, user));
-            Assert.Contains(role, provider.GetAllRoles());
-            Assert.Throws<System.Configuration.Provider.ProviderException>(() => provider.DeleteRole(role, true));
-            provider.RemoveUsersFromRoles(new[] { user }, new[] { role });
-            Assert.True(provider.DeleteRole(role, true));
-            Assert.False(provider.RoleExists(role));
+                provider.CreateRole(role);
+                provider.AddUsersToRoles(new[] { user }, new[] { role });
+                Assert.True(provider.RoleExists(role));
+                Assert.True(provider.IsUserInRole(user, role));
+                Assert.Equal(new[] { role }, provider.GetRolesForUser(user));
+                Assert.Equal(new[] { user }, provider.GetUsersInRole(role));
+                Assert.Equal(new[] { user }, provider.FindUsersInRole(role, user));
+                Assert.Contains(role, provider.GetAllRoles());
+                Assert.Throws<System.Configuration.Provider.ProviderException>(() => provider.DeleteRole(role, true));
+                provider.RemoveUsersFromRoles(new[] { user }, new[] { role });
+                Assert.True(provider.DeleteRole(role, true));
+                Assert.False(provider.RoleExists(role));
+            }
+        }
+
+        [Fact]
+        public void HybridRoleProvidersInSiteGroupModeAnswerUnknownGroupsAndUsersWithoutThrowing()
+        {
+            TestFarm.NewFarm();
+            NewRequest();
+            foreach (RoleProvider provider in RoleProviders())
+            {
+                // UseSharePointForRoleProvider true: the site's groups serve the roles.
+                provider.GetType().GetField("_trueForSQLFalseForSharePoint", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(provider, false);
+
+                Assert.False(provider.RoleExists("No Such Group"));
+                Assert.True(provider.RoleExists("Everyone"));
+                Assert.False(provider.IsUserInRole("nobody", "No Such Group"));
+                Assert.Empty(provider.GetUsersInRole("No Such Group"));
+                Assert.False(provider.DeleteRole("No Such Group", true));
+                provider.AddUsersToRoles(new[] { "HybridProvider:nobody" }, new[] { "No Such Group", "Clients" });
+                provider.RemoveUsersFromRoles(new[] { "HybridProvider:nobody" }, new[] { "Clients" });
+            }
         }
 
         [Fact]

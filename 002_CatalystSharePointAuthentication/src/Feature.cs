@@ -23,7 +23,8 @@ namespace Catalyst.SharePoint.Authentication
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
             SPWebApplication app = properties.Feature.Parent as SPWebApplication;
-            UpdateWebConfigFile(app, GetSettings(), false);
+            // Entries are removed by name: once the installer's file is gone, defaults serve.
+            UpdateWebConfigFile(app, File.Exists(@"C:\HybridProviderSettings.xml") ? GetSettings() : new HybridProviderSettings(), false);
             app.Update(true);
         }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -87,10 +89,9 @@ namespace Catalyst.SharePoint.Authentication
             var mod = new SPWebConfigModification(name, xpath);
             mod.Value = value;
             mod.Sequence = sequence;
-            // The owner is the entry assembly's full name when there is one, otherwise a fixed
-            // name, so the same call can produce a different owner depending on the hosting
-            // process.
-            mod.Owner = Assembly.GetEntryAssembly() != null ? (Assembly.GetEntryAssembly().FullName) : "Catalyst.SharePoint";
+            // One owner whatever the hosting process, so a modification added from one process
+            // can be removed from another.
+            mod.Owner = "Catalyst.SharePoint";
             mod.Type = type;
             sequence++;
             return mod;
@@ -108,18 +109,24 @@ namespace Catalyst.SharePoint.Authentication
         }
 
         /// <summary>
-        /// Removal is by the modification object just built, so it must carry the same name, path,
-        /// value and owner as the one that was added to match it.
+        /// Removes the queued modifications with the same name, path and owner as the one just built:
+        /// a new object never equals the stored one.
         /// </summary>
         public static void RemoveMod(SPWebApplication app, SPWebConfigModification mod, bool addToCentralAdmin)
         {
-            app.WebConfigModifications.Remove(mod);
+            RemoveMatching(app.WebConfigModifications, mod);
 
             if (addToCentralAdmin)
             {
                 SPWebApplication centralAdmin = (SPWebApplication)GetCentralAdminWebApp(app);
-                centralAdmin.WebConfigModifications.Remove(mod);
+                RemoveMatching(centralAdmin.WebConfigModifications, mod);
             }
+        }
+
+        private static void RemoveMatching(Collection<SPWebConfigModification> mods, SPWebConfigModification mod)
+        {
+            foreach (SPWebConfigModification stored in mods.Where(m => m.Name == mod.Name && m.Path == mod.Path && m.Owner == mod.Owner).ToList())
+                mods.Remove(stored);
         }
 
         public static SPAdministrationWebApplication GetCentralAdminWebApp(this SPWebApplication app)

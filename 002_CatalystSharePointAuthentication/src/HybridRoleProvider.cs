@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Web.Security;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -27,10 +28,11 @@ namespace Catalyst.SharePoint.Authentication
             // connection string must exist even when site groups serve the roles.
             _sqlRoleProvider.Initialize("AspNetSqlRoleProvider", nvc);
 
-            // A missing setting keeps the default of true, the SQL store; a value that is not
-            // "true" or "false" makes Convert.ToBoolean throw and stops initialization.
+            // A missing setting keeps the default of true, the SQL store; true for SharePoint means
+            // false for SQL. A value that is not "true" or "false" makes Convert.ToBoolean throw
+            // and stops initialization.
             if (ConfigurationManager.AppSettings["UseSharePointForRoleProvider"] != null)
-                _trueForSQLFalseForSharePoint = Convert.ToBoolean(ConfigurationManager.AppSettings["UseSharePointForRoleProvider"]);
+                _trueForSQLFalseForSharePoint = !Convert.ToBoolean(ConfigurationManager.AppSettings["UseSharePointForRoleProvider"]);
         }
 
         public override void AddUsersToRoles(string[] usernames, string[] roleNames)
@@ -45,12 +47,12 @@ namespace Catalyst.SharePoint.Authentication
 
                 foreach (string roleName in roleNames)
                 {
-                    SPGroup group = web.SiteGroups[roleName];
+                    SPGroup group = FindGroup(web, roleName);
                     if (group != null)
                     {
                         foreach (string username in usernames)
                         {
-                            SPUser user = web.SiteUsers[username];
+                            SPUser user = FindUser(web, username);
                             if (user != null)
                                 group.Users.Add(user.LoginName, user.Email, user.Name, user.Notes);
                         }
@@ -97,7 +99,7 @@ namespace Catalyst.SharePoint.Authentication
             else
             {
                 SPWeb web = SPContext.Current.Web;
-                SPGroup group = web.SiteGroups[roleName];
+                SPGroup group = FindGroup(web, roleName);
                 if (group != null)
                 {
                     // A populated group is removed anyway when throwOnPopulatedRole is false; a
@@ -125,7 +127,7 @@ namespace Catalyst.SharePoint.Authentication
             else
             {
                 SPWeb web = SPContext.Current.Web;
-                SPGroup group = web.SiteGroups[roleName];
+                SPGroup group = FindGroup(web, roleName);
                 List<string> resultSet = new List<string>();
                 if (group != null)
                 {
@@ -192,7 +194,7 @@ namespace Catalyst.SharePoint.Authentication
             {
                 List<string> resultSet = new List<string>();
                 SPWeb web = SPContext.Current.Web;
-                SPGroup group = web.SiteGroups[roleName];
+                SPGroup group = FindGroup(web, roleName);
                 if (group != null)
                 {
                     foreach (SPUser user in group.Users)
@@ -209,7 +211,7 @@ namespace Catalyst.SharePoint.Authentication
             else
             {
                 SPWeb web = SPContext.Current.Web;
-                SPGroup group = web.SiteGroups[roleName];
+                SPGroup group = FindGroup(web, roleName);
                 if (group != null)
                 {
                     foreach (SPUser user in group.Users)
@@ -231,14 +233,14 @@ namespace Catalyst.SharePoint.Authentication
                 SPWeb web = SPContext.Current.Web;
                 foreach (string roleName in roleNames)
                 {
-                    SPGroup group = web.SiteGroups[roleName];
+                    SPGroup group = FindGroup(web, roleName);
                     if (group != null)
                     {
                         foreach (string username in usernames)
                         {
                             // Users are looked up among site users and removed by their stored
                             // login name; unknown users and roles are skipped without error.
-                            SPUser user = web.SiteUsers[username];
+                            SPUser user = FindUser(web, username);
                             if (user != null)
                                 group.Users.Remove(user.LoginName);
                         }
@@ -255,8 +257,21 @@ namespace Catalyst.SharePoint.Authentication
             else
             {
                 SPWeb web = SPContext.Current.Web;
-                return (web.SiteGroups[roleName] != null);
+                return (FindGroup(web, roleName) != null);
             }
+        }
+
+        /// <summary>
+        /// The site group of that name, or null: the collection's indexer throws for an unknown name.
+        /// </summary>
+        private static SPGroup FindGroup(SPWeb web, string roleName)
+        {
+            return web.SiteGroups.Cast<SPGroup>().FirstOrDefault(g => string.Equals(g.Name, roleName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static SPUser FindUser(SPWeb web, string username)
+        {
+            return web.SiteUsers.Cast<SPUser>().FirstOrDefault(u => string.Equals(u.LoginName, username, StringComparison.OrdinalIgnoreCase));
         }
 
         private SqlRoleProvider _sqlRoleProvider = new SqlRoleProvider();

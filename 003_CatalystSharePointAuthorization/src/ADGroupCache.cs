@@ -13,8 +13,7 @@ namespace Catalyst.SharePoint.Authorization
         private Dictionary<string, List<string>> _userRoles = new Dictionary<string, List<string>>();
         private Dictionary<string, List<string>> _roleUsers = new Dictionary<string, List<string>>();
         /// <summary>
-        /// Keyed by "user_role", so a user name containing an underscore can share a key with
-        /// another pair, e.g. "a_b"+"c" and "a"+"b_c" both give "a_b_c".
+        /// Keyed by "length:user_role": the user name's length keeps "a_b"+"c" and "a"+"b_c" apart.
         /// </summary>
         private Dictionary<string, bool> _userIsInRole = new Dictionary<string, bool>();
 
@@ -53,7 +52,7 @@ namespace Catalyst.SharePoint.Authorization
 
         public void CacheUserIsInRole(string userName, string roleName, bool userIsInRole)
         {
-            string key = string.Format("{0}_{1}", userName, roleName);
+            string key = string.Format("{0}:{1}_{2}", userName.Length, userName, roleName);
 
             if (_userIsInRole.ContainsKey(key))
             {
@@ -82,7 +81,7 @@ namespace Catalyst.SharePoint.Authorization
 
         public bool? IsUserInRole(string userName, string roleName)
         {
-            string key = string.Format("{0}_{1}", userName, roleName);
+            string key = string.Format("{0}:{1}_{2}", userName.Length, userName, roleName);
 
             if (_userIsInRole.ContainsKey(key))
             {

@@ -8,7 +8,7 @@ namespace Catalyst.SharePoint.Authorization
 {
     /// <summary>
     /// Web-application scoped receiver: activation registers HybridRoller in web.config and as the
-    /// default zone's role manager; deactivation removes the config entries.
+    /// default zone's role manager; deactivation removes both.
     /// </summary>
     public class Feature : SPFeatureReceiver
     {
@@ -30,6 +30,8 @@ namespace Catalyst.SharePoint.Authorization
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
             SPWebApplication app = properties.Feature.Parent as SPWebApplication;
+            // The zone no longer names HybridRoller, whose entries are removed below.
+            app.GetIisSettingsWithFallback(SPUrlZone.Default).RoleManager = string.Empty;
             UpdateWebConfigFile(app, false);
             app.Update(true);
             app.GetCentralAdminWebApp().Update(true);

@@ -21,6 +21,19 @@ namespace Catalyst.SharePoint.Authorization
         /// </summary>
         private bool _trueForSQLFalseForSharePoint = true;
 
+        /// <summary>
+        /// The site group of that name, or null: the collection's indexer throws for an unknown name.
+        /// </summary>
+        private static SPGroup FindGroup(SPWeb web, string roleName)
+        {
+            return web.SiteGroups.Cast<SPGroup>().FirstOrDefault(g => string.Equals(g.Name, roleName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static SPUser FindUser(SPWeb web, string username)
+        {
+            return web.SiteUsers.Cast<SPUser>().FirstOrDefault(u => string.Equals(u.LoginName, username, StringComparison.OrdinalIgnoreCase));
+        }
+
         public override void Initialize(string name, NameValueCollection config)
         {
             base.Initialize(name, config);
@@ -59,12 +72,12 @@ namespace Catalyst.SharePoint.Authorization
                 {
                     // Unknown role names are skipped without an error, and so are unknown users
                     // below. The call then adds only the pairs that resolve.
-                    SPGroup group = web.SiteGroups[roleName];
+                    SPGroup group = FindGroup(web, roleName);
                     if (group != null)
                     {
                         foreach (string username in usernames)
                         {
-                            SPUser user = web.SiteUsers[username];
+                            SPUser user = FindUser(web, username);
                             if (user != null)
                             {
                                 group.Users.Add(user.LoginName, user.Email, user.Name, user.Notes);
@@ -109,7 +122,7 @@ namespace Catalyst.SharePoint.Authorization
             else
             {
                 SPWeb web = SPContext.Current.Web;
-                SPGroup group = web.SiteGroups[roleName];
+                SPGroup group = FindGroup(web, roleName);
                 if (group != null)
                 {
                     // When throwOnPopulatedRole is false, a group that still has members is
@@ -141,7 +154,7 @@ namespace Catalyst.SharePoint.Authorization
             else
             {
                 SPWeb web = SPContext.Current.Web;
-                SPGroup group = web.SiteGroups[roleName];
+                SPGroup group = FindGroup(web, roleName);
                 List<string> roleUsers = new List<string>();
                 if (group != null)
                 {
@@ -223,7 +236,7 @@ namespace Catalyst.SharePoint.Authorization
                 List<string> usernames = new List<string>();
                 SPWeb web = SPContext.Current.Web;
                 // A missing group yields an empty array rather than an error.
-                SPGroup group = web.SiteGroups[roleName];
+                SPGroup group = FindGroup(web, roleName);
                 if (group != null)
                 {
                     foreach (SPUser user in group.Users)
@@ -245,7 +258,7 @@ namespace Catalyst.SharePoint.Authorization
             else
             {
                 SPWeb web = SPContext.Current.Web;
-                SPGroup group = web.SiteGroups[roleName];
+                SPGroup group = FindGroup(web, roleName);
                 if (group != null)
                 {
                     foreach (SPUser user in group.Users)
@@ -272,14 +285,14 @@ namespace Catalyst.SharePoint.Authorization
 
                 foreach (string roleName in roleNames)
                 {
-                    SPGroup group = web.SiteGroups[roleName];
+                    SPGroup group = FindGroup(web, roleName);
                     if (group != null)
                     {
                         foreach (string username in usernames)
                         {
                             // Users are resolved against SiteUsers first. Names unknown to the
                             // site are skipped, while known users are removed by their login name.
-                            SPUser user = web.SiteUsers[username];
+                            SPUser user = FindUser(web, username);
                             if (user != null)
                             {
                                 group.Users.Remove(user.LoginName);
@@ -302,7 +315,7 @@ namespace Catalyst.SharePoint.Authorization
             else
             {
                 SPWeb web = SPContext.Current.Web;
-                SPGroup group = web.SiteGroups[roleName];
+                SPGroup group = FindGroup(web, roleName);
                 // Existence is judged solely by whether the group lookup returns a non-null group.
                 return (group != null);
             }

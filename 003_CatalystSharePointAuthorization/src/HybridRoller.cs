@@ -99,9 +99,8 @@ namespace Catalyst.SharePoint.Authorization
             catch (Exception ex)
             {
                 System.Diagnostics.EventLog.WriteEntry("HybridRoller - FindUsersInRole", ex.ToString());
-                // Failures are logged to the event log and reported as null, so callers must
-                // handle a null array.
-                return null;
+                // Failures are logged to the event log and passed on: callers expect an array.
+                throw;
             }
         }
 
@@ -129,7 +128,7 @@ namespace Catalyst.SharePoint.Authorization
             catch (Exception ex)
             {
                 System.Diagnostics.EventLog.WriteEntry("HybridRoller - GetAllRoles", ex.ToString());
-                return null;
+                throw;
             }
         }
 
@@ -161,7 +160,7 @@ namespace Catalyst.SharePoint.Authorization
             catch (Exception ex)
             {
                 System.Diagnostics.EventLog.WriteEntry("HybridRoller - GetRolesForUser", ex.ToString());
-                return null;
+                throw;
             }
         }
 
@@ -191,7 +190,7 @@ namespace Catalyst.SharePoint.Authorization
             catch (Exception ex)
             {
                 System.Diagnostics.EventLog.WriteEntry("HybridRoller - GetUsersInRole", ex.ToString());
-                return null;
+                throw;
             }
         }
 
@@ -294,14 +293,10 @@ namespace Catalyst.SharePoint.Authorization
         {
             string cacheName = GetCacheName();
 
-            if (HttpContext.Current.Cache[cacheName] != null)
-            { 
-                // Remove and re-add restarts the expiry window, so each new directory lookup
-                // extends the life of all cached answers.
-                HttpContext.Current.Cache.Remove(cacheName);
-            }
-
-            HttpContext.Current.Cache.Add(cacheName, cash, null, DateTime.Now.AddHours(GetExpirationHours()), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
+            // The cached object was changed in place: it is stored again only when it has gone,
+            // since a new entry would restart the expiry window and keep stale answers alive.
+            if (HttpContext.Current.Cache[cacheName] == null)
+                HttpContext.Current.Cache.Add(cacheName, cash, null, DateTime.Now.AddHours(GetExpirationHours()), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
         }
 
         private int GetExpirationHours()

@@ -1,6 +1,7 @@
 namespace Catalyst.SharePoint.Controls
 {
     using System;
+    using System.Linq;
     using System.Web.UI;
     using System.Web.UI.HtmlControls;
 
@@ -24,9 +25,9 @@ namespace Catalyst.SharePoint.Controls
             }
 
             // Adding the reference before render lets the page emit the client proxy script for
-            // ServiceURL; the Contains check avoids registering it again.
+            // ServiceURL; a reference is compared by its path, so a service is registered once.
             ServiceReference item = new ServiceReference(this.ServiceURL);
-            if (!manager.Services.Contains(item))
+            if (!manager.Services.Any(service => service.Path == item.Path))
             {
                 manager.Services.Add(item);
             }

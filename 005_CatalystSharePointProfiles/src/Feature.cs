@@ -3,6 +3,7 @@ using System.Web;
 using System.Runtime.InteropServices;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using System.Xml.XPath;
 using System.IO;
@@ -48,8 +49,9 @@ namespace Catalyst.SharePoint.Profiles
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
-            HybridProviderSettings settings = GetSettings(false);
             SPWebApplication app = properties.Feature.Parent as SPWebApplication;
+            // Activation deleted the settings file: without a new one, the farm serves.
+            HybridProviderSettings settings = File.Exists(@"C:\HybridProviderSettings.xml") ? GetSettings(false) : GetSettingsFromFarm(app);
             // The id must be read from the config before the modifications are removed.
             Guid picLibListID = GetPicLibId(app);
             // The shared page is only restored when no other web application still uses the
@@ -222,6 +224,23 @@ namespace Catalyst.SharePoint.Profiles
             }
             // Reached when no config path matches the default zone.
             return Guid.Empty;
+        }
+
+        /// <summary>
+        /// What deactivation needs of the settings: the farm's own "12" folder and the profile
+        /// properties that activation queued for the web application.
+        /// </summary>
+        private HybridProviderSettings GetSettingsFromFarm(SPWebApplication app)
+        {
+            HybridProviderSettings settings = new HybridProviderSettings();
+            settings.SharePointInstallationPath = SPUtility.GetGenericSetupPath(string.Empty);
+            foreach (SPWebConfigModification mod in app.WebConfigModifications)
+            {
+                // Named add[@name='NAME'].
+                if (mod.Path == "configuration/system.web/profile/properties")
+                    settings.ProfileProperties.Add(new HybridProperty { Name = mod.Name.Substring(11, mod.Name.Length - 13) });
+            }
+            return settings;
         }
 
         private HybridProviderSettings GetSettings(bool trueIsAddFalseIsDelete)

@@ -34,10 +34,9 @@ namespace Catalyst.SharePoint.Profiles
         {
             try
             {
-                // NameValueCollection.Add appends rather than throws on a duplicate key, so an
-                // existing connectionStringName gains a second value; the catch only guards a
-                // read-only or null collection.
-                config.Add("connectionStringName", "HybridProvider_SQLServer");
+                // Set rather than added: NameValueCollection.Add would join a configured value and
+                // this one with a comma. The catch only guards a read-only or null collection.
+                config["connectionStringName"] = "HybridProvider_SQLServer";
             }
             catch
             {
@@ -46,8 +45,8 @@ namespace Catalyst.SharePoint.Profiles
             try
             {
                 // Reads the application name from appSettings; if the key is absent a null value
-                // is added.
-                config.Add("applicationName", ConfigurationManager.AppSettings["HybridProvider_ApplicationName"]);
+                // is set.
+                config["applicationName"] = ConfigurationManager.AppSettings["HybridProvider_ApplicationName"];
             }
             catch
             {
@@ -248,11 +247,11 @@ namespace Catalyst.SharePoint.Profiles
                         // per property.
                         pValue.PropertyValue = ADHelpers.GetPropertyFromOtherProperty("samaccountname", username, adProperties[i].Name);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
-                        // A failed lookup puts the exception text into the value rather than
-                        // failing the whole read.
-                        pValue.PropertyValue = e.ToString();
+                        // A failed lookup fails the whole read, rather than showing the error as
+                        // the property's value.
+                        throw;
                     }
 
                     spvc.Add(pValue);
@@ -286,10 +285,13 @@ namespace Catalyst.SharePoint.Profiles
 
                 foreach (SettingsPropertyValue spv in collection)
                 {
-                    // Changes the type on the caller's own property objects, so the string typing
-                    // persists after the call.
-                    spv.Property.PropertyType = typeof(string);
-                    newCollection.Add(spv);
+                    // Saved through copies typed as string, leaving the caller's own property
+                    // objects as they are.
+                    SettingsProperty sp2 = new SettingsProperty(spv.Property);
+                    sp2.PropertyType = typeof(string);
+                    SettingsPropertyValue spv2 = new SettingsPropertyValue(sp2);
+                    spv2.PropertyValue = spv.PropertyValue;
+                    newCollection.Add(spv2);
                 }
 
                 _sqlProfiler.SetPropertyValues(context, newCollection);

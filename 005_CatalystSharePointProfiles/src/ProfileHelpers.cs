@@ -95,10 +95,12 @@ namespace Catalyst.SharePoint.Profiles
             SettingsPropertyCollection props = allProps.GetSQLorADProperties(trueForSQLFalseForAD);
 
             // Each part must contain '='; a missing one makes LastIndexOf return -1 and Substring
-            // throw, and an unknown name gives a null property.
+            // throw. A name not among the selected properties is skipped.
             string[] parts = data.Split(new char[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
             foreach (string part in parts)
             {
+                if (props[part.Substring(0, part.LastIndexOf("="))] == null)
+                    continue;
                 SettingsPropertyValue spv = new SettingsPropertyValue(props[part.Substring(0, part.LastIndexOf("="))]);
                 spv.PropertyValue = (object)part.Substring(part.LastIndexOf("=") + 1);
                 spvc.Add(spv);

@@ -60,6 +60,14 @@ namespace Catalyst.SharePoint.Utilities
         }
 
         /// <summary>
+        /// A web's address name from its title, without the characters SharePoint refuses there.
+        /// </summary>
+        public static string GetWebUrlName(string title)
+        {
+            return Regex.Replace(title, "[~\"#%&*:<>?/\\\\{|}.\\s]", string.Empty);
+        }
+
+        /// <summary>
         /// "FirstName" gives "First Name".
         /// </summary>
         public static string ConvertFromCamelCase(string name)

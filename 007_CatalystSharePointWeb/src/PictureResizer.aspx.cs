@@ -37,17 +37,16 @@ namespace Catalyst.SharePoint.Web
                         {
                             if (imageURL.Equals(string.Format("{0}/{1}", oweb.Url, item.Url)))
                             {
-                                using (Image img = Image.FromStream(item.File.OpenBinaryStream()))
+                                using (Stream stream = item.File.OpenBinaryStream())
+                                using (Image img = Image.FromStream(stream))
                                 {
                                     Response.ContentType = "image/jpeg";
 
                                     Image.GetThumbnailImageAbort cb = new Image.GetThumbnailImageAbort(Abort);
 
-                                    //save the image
-                                    img.GetThumbnailImage(wid, hei, cb,
-                                        IntPtr.Zero).Save(Response.OutputStream,
-                                        System.Drawing.Imaging.ImageFormat.Jpeg);
-                                    //get rid of the object
+                                    //save the image, then get rid of the thumbnail
+                                    using (Image thumbnail = img.GetThumbnailImage(wid, hei, cb, IntPtr.Zero))
+                                        thumbnail.Save(Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                                 }
                                 return;
                             }

@@ -91,10 +91,14 @@ namespace Catalyst.SharePoint.Web
 
                 //Parse out and figure out who the source user is for the "lnkBack" anchor.
                 //Plus: make sure the query string id is there, so this page was visited
-                //the right way.
+                //the right way. A source that leaves this site (or runs script) goes back to the web instead.
                 if (!string.IsNullOrEmpty(Request.QueryString["Source"]))
                 {
-                    lnkBack.Attributes.Add("href", Server.UrlDecode(Request.QueryString["Source"]));
+                    Uri source;
+                    if (Uri.TryCreate(Request.Url, Server.UrlDecode(Request.QueryString["Source"]), out source) && source.GetLeftPart(UriPartial.Authority) == Request.Url.GetLeftPart(UriPartial.Authority))
+                        lnkBack.Attributes.Add("href", source.PathAndQuery);
+                    else
+                        lnkBack.Attributes.Add("href", SPContext.Current.Web.Url);
                 }
                 else
                 {

@@ -134,8 +134,9 @@ namespace HybridProviderInstaller
             {
                 BeginAnimations();
 
-                // No argument is passed: the worker reads the saved settings itself.
-                _bwUninstall.RunWorkerAsync();
+                // The worker reads the saved settings itself; the web application chosen in the
+                // window is read here, on the window's thread.
+                _bwUninstall.RunWorkerAsync(GetSettings().ServerURL);
             }
             catch (Exception ex)
             {
@@ -178,20 +179,21 @@ namespace HybridProviderInstaller
 
             try
             {
-                DirectoryEntry adEntry = ADHelpers.GetDirectoryEntry(
+                using (DirectoryEntry adEntry = ADHelpers.GetDirectoryEntry(
                     FixADConnectionString(),
                     String.Format(@"{0}\{1}", txtAdminDomain.Text, txtAdminUsername.Text),
-                    txtAdminPassword.Password);
+                    txtAdminPassword.Password))
+                using (DirectorySearcher search = new DirectorySearcher())
+                {
+                    search.SearchRoot = adEntry;
+                    search.Filter = "(objectClass=user)";
 
-                DirectorySearcher search = new DirectorySearcher();
-                search.SearchRoot = adEntry;
-                search.Filter = "(objectClass=user)";
+                    // DirectoryEntry binds lazily. The search forces a real round trip, so a wrong
+                    // server or wrong credentials throw here. The result itself is not used.
+                    SearchResult res = search.FindOne();
 
-                // DirectoryEntry binds lazily. The search forces a real round trip, so a wrong
-                // server or wrong credentials throw here. The result itself is not used.
-                SearchResult res = search.FindOne();
-
-                ShowError("Connection Successful", String.Format("Connection to {0} successful!", adEntry.Name));
+                    ShowError("Connection Successful", String.Format("Connection to {0} successful!", adEntry.Name));
+                }
             }
             catch (Exception ex)
             {
@@ -323,12 +325,12 @@ namespace HybridProviderInstaller
             try
             {
                 // Saved to isolated storage so that LoadSettings and uninstall can read these
-                // values back. A second copy is written to the root of C:. ASCII encoding turns
-                // any non-ASCII character into '?'.
+                // values back. A second copy is written to the root of C: for the features, and
+                // deleted once they have run.
                 using (IsolatedStorageFileStream fs = new IsolatedStorageFileStream("HybridProviderSettings.xml", FileMode.Create))
                 {
                     string xml = HybridProviderSettings.SerializeSettings(settings);
-                    byte[] contents = Encoding.ASCII.GetBytes(xml);
+                    byte[] contents = Encoding.UTF8.GetBytes(xml);
 
                     fs.Write(contents, 0, contents.Length);
 
@@ -650,6 +652,10 @@ namespace HybridProviderInstaller
             {
                 ReportResults(_bwInstall, CreateResults("Run IISRESET", ex.Message, false));
             }
+
+            // The drive root's copy of the settings holds the directory password: it is not left
+            // behind once the features have read it.
+            File.Delete(@"C:\HybridProviderSettings.xml");
         }
 
         private void _bwInstall_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -659,9 +665,14 @@ namespace HybridProviderInstaller
 
         private void _bwInstall_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Refreshes the site list and plays the closing animations.
+            // Refreshes the site list and plays the closing animations; an error that stopped the
+            // work is shown.
             ProcessResults();
             EndAnimations();
+            if (e.Error != null)
+            {
+                ShowError("Installation Error", e.Error.ToString());
+            }
         }
 
         private void _bwUninstall_DoWork(object sender, DoWorkEventArgs e)
@@ -707,9 +718,9 @@ namespace HybridProviderInstaller
 
             // A web application chosen in the window takes precedence over the one stored in the
             // saved settings.
-            if (!String.IsNullOrEmpty(GetSettings().ServerURL))
+            if (!String.IsNullOrEmpty(e.Argument as string))
             {
-                settings.ServerURL = GetSettings().ServerURL;
+                settings.ServerURL = (string)e.Argument;
             }
 
             string virtualDirectory = GetVirtualDirectoryPath(settings.ServerURL);
@@ -776,7 +787,9 @@ namespace HybridProviderInstaller
                 ReportResults(_bwUninstall, GACCatalystDotSharePointAssembly(source, "ActiveDirectory", false));
                 ReportResults(_bwUninstall, GACCatalystDotSharePointAssembly(source, "Utilities", false));
                 ReportResults(_bwUninstall, GACCatalystDotSharePointAssembly(source, "Web", false));
-                ReportResults(_bwUninstall, RunProcess(source, "gacutil.exe", " -uf System.Core"));
+                // Not forced: a System.Core that the framework or another application installed
+                // keeps its install reference and stays.
+                ReportResults(_bwUninstall, RunProcess(source, "gacutil.exe", " -u System.Core"));
             }
 
             if (settings.InstallHybridProfiler)
@@ -923,6 +936,10 @@ namespace HybridProviderInstaller
             {
                 ReportResults(_bwUninstall, CreateResults("Run IISRESET", ex.Message, false));
             }
+
+            // The drive root's copy of the settings holds the directory password: it is not left
+            // behind once the features have read it.
+            File.Delete(@"C:\HybridProviderSettings.xml");
         }
 
         private void _bwUninstall_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -933,6 +950,10 @@ namespace HybridProviderInstaller
         private void _bwUninstall_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             WorkerDone();
+            if (e.Error != null)
+            {
+                ShowError("Uninstallation Error", e.Error.ToString());
+            }
         }
 
         private void daFinal_Completed(object sender, EventArgs e)
@@ -1040,10 +1061,11 @@ namespace HybridProviderInstaller
             }
             else
             {
-                // Removal passes only the simple name, so gacutil removes every version of
-                // System.Web.Extensions (or the .Design assembly) in the GAC. The version argument
-                // is unused here, which is why uninstall passes String.Empty.
-                return RunProcess(source, "gacutil.exe", String.Format(" -uf System.Web.Extensions{0}", isDesign ? ".Design" : String.Empty));
+                // Removal passes only the simple name and is not forced: gacutil removes the
+                // versions of System.Web.Extensions (or the .Design assembly) that no installer or
+                // other application holds a reference to. The version argument is unused here,
+                // which is why uninstall passes String.Empty.
+                return RunProcess(source, "gacutil.exe", String.Format(" -u System.Web.Extensions{0}", isDesign ? ".Design" : String.Empty));
             }
         }
 
@@ -1078,10 +1100,8 @@ namespace HybridProviderInstaller
             string output = p.StandardOutput.ReadToEnd();
             string error = p.StandardError.ReadToEnd();
 
-            // Success depends only on whether the tool wrote anything to standard error. The exit
-            // code is never read, so a tool that fails but writes only to stdout is still listed
-            // as succeeded.
-            if (String.IsNullOrEmpty(error))
+            // Success needs an exit code of 0 and nothing written to standard error.
+            if (String.IsNullOrEmpty(error) && p.ExitCode == 0)
             {
                 result.Message = output;
                 result.Succeeded = true;

@@ -28,11 +28,10 @@ namespace Catalyst.SharePoint.ActiveDirectory
                         return "User not found.";
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                // Errors are returned as the exception text rather than thrown, so callers cannot
-                // tell a failure from a found value by type alone.
-                return ex.ToString();
+                // Errors are passed on, never returned as if they were the found value.
+                throw;
             }
 
         }

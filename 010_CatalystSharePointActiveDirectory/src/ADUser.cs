@@ -31,7 +31,8 @@ namespace Catalyst.SharePoint.ActiveDirectory
             LastActivityDate = ADHelpers.GetDateTimeFromWindowsFileDate(ADHelpers.GetPropertyFromResult(sr, "lastlogon"));                       
             // A fresh search rooted at the result's own entry returns every attribute the
             // directory holds for it, not just those loaded with sr.
-            using (DirectorySearcher ds = new DirectorySearcher(sr.GetDirectoryEntry()))
+            using (DirectoryEntry entry = sr.GetDirectoryEntry())
+            using (DirectorySearcher ds = new DirectorySearcher(entry))
             {                
                 SearchResult result = ds.FindOne();
                 ResultPropertyValueCollection pv;

@@ -335,6 +335,9 @@ namespace Microsoft.SharePoint
         public SPWeb Add(string strWebUrl, string strTitle, string strDescription, uint nLCID, string webTemplate, bool useUniquePermissions, bool bConvertIfThere)
         {
             SPWeb parent = _all ? _web.SiteData.RootWeb : _web;
+            // Like SharePoint, a site address takes none of these characters.
+            if (strWebUrl.IndexOfAny("~\"#%&*:<>?/\\{|}".ToCharArray()) >= 0)
+                throw new SPException(string.Format("The Web site address \"{0}\" contains invalid characters.", strWebUrl));
             if (parent.Children.Any(w => string.Equals(w.Name, strWebUrl, StringComparison.OrdinalIgnoreCase)))
                 throw new SPException(string.Format("The Web site address \"{0}/{1}\" is already in use.", parent.ServerRelativeUrl.TrimEnd('/'), strWebUrl));
             SPWeb web = new SPWeb(parent.SiteData, parent, strWebUrl, strTitle, strDescription, webTemplate);

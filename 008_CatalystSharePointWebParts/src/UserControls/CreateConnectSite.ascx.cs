@@ -22,7 +22,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                 GetAllUsers();
                 GetPermissions();
                 if (Request.QueryString["CreateText"] != null)
-                    litError.Text = Request.QueryString["CreateText"];
+                    litError.Text = GetCreatedSiteText(Request.QueryString["CreateText"]);
             }
         }
 
@@ -88,7 +88,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                 }
             }
             try {
-                using (SPWeb everything = SharePointHelpers.GetAllWebs().Add(HttpUtility.UrlEncode(clientTitle),
+                using (SPWeb everything = SharePointHelpers.GetAllWebs().Add(SharePointHelpers.GetWebUrlName(clientTitle),
                     txtClientName.Text, "This is the main site for " + txtClientName.Text + " Connect! projects.",
                     1033, clientTemplate, true, false)) {
                         // Break Client Site from the Root Site
@@ -127,12 +127,12 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                         }
                         everything.Update();
                         StringBuilder url = new StringBuilder();
-                        // Set Client Site URL
-                        url.Append(GetSiteURL(everything));
+                        // Set Client Site ID: the links are built from the webs themselves
+                        url.Append(everything.ID);
                         // Build Project Site
                         if (chkProject.Checked) {
                             string projectTitle = txtProjectName.Text.ToLower().Replace(" ", string.Empty).Replace("&", string.Empty);
-                            using (SPWeb members = everything.Webs.Add(HttpUtility.UrlEncode(projectTitle),
+                            using (SPWeb members = everything.Webs.Add(SharePointHelpers.GetWebUrlName(projectTitle),
                                 txtProjectName.Text, "This is the project site for " + txtClientName.Text + " " + txtProjectName.Text + ".",
                                 1033, projectTemplate, true, false)) {
                                     if (!members.HasUniqueRoleAssignments)
@@ -186,18 +186,18 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                                         }
                                     }
                                     members.Update();
-                                    // Set Project Site URL
-                                    url.Append("%20%20");
-                                    url.Append(GetSiteURL(members));
+                                    // Set Project Site ID
+                                    url.Append(" ");
+                                    url.Append(members.ID);
                             }
                         }
                         string currentLocation = Request.Url.ToString();
                         if (currentLocation.Contains("?"))
                             currentLocation = currentLocation.Substring(0, currentLocation.IndexOf("?"));
                         if (!string.IsNullOrEmpty(litError.Text))
-                            Response.Redirect(currentLocation + "?CreateText=" + SharePointHelpers.SetText(url.ToString(), SharePointHelpers.CaptionType.success));
+                            litError.Text += GetCreatedSiteText(url.ToString());
                         else
-                            Response.Redirect(currentLocation + "?CreateText=" + SharePointHelpers.SetText(url.ToString(), SharePointHelpers.CaptionType.success));
+                            Response.Redirect(currentLocation + "?CreateText=" + HttpUtility.UrlEncode(url.ToString()));
                 }
             } catch (Exception ex) {
                 litError.Text += SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.error);
@@ -322,11 +322,24 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
         private string GetSiteURL(SPWeb site) {
             StringBuilder url = new StringBuilder();
             url.Append("<a href='");
-            url.Append(site.Url);
+            url.Append(HttpUtility.HtmlAttributeEncode(site.Url));
             url.Append("'>");
-            url.Append(site.Title);
+            url.Append(HttpUtility.HtmlEncode(site.Title));
             url.Append("</a>");
             return url.ToString();
+        }
+
+        private string GetCreatedSiteText(string webIds) {
+            try {
+                StringBuilder text = new StringBuilder();
+                foreach (string webId in webIds.Split(' ')) {
+                    using (SPWeb createdWeb = SharePointHelpers.GetWeb(new Guid(webId)))
+                        text.Append(GetSiteURL(createdWeb) + "  ");
+                }
+                return SharePointHelpers.SetText(text.ToString(), SharePointHelpers.CaptionType.success);
+            } catch (Exception) {
+                return string.Empty;
+            }
         }
 
         private SPRoleDefinition GetRoleDefinition(string name) {

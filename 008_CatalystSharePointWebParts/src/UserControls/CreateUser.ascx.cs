@@ -289,7 +289,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
       this.litError.Text = string.Empty;
       if (!this.chkCreateNewUser.Checked)
       {
-        if (string.IsNullOrEmpty(this.ddlConsultants.SelectedValue))
+        if (string.IsNullOrEmpty((this.rdoClients.Checked ? this.ddlClients : this.ddlConsultants).SelectedValue))
         {
           this.litError.Text = SharePointHelpers.SetText("Please select a User.", SharePointHelpers.CaptionType.Error);
           return;
@@ -400,7 +400,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
             personalPermissions.Update();
 
             // add to parent sites.
-            if (personalPermissions.ParentWeb != null && personalPermissions.ParentWeb.ID != SharePointHelpers.GetRootWeb().ID)
+            if (personalPermissions.ParentWeb != null && personalPermissions.ParentWeb.ID != SPContext.Current.Site.RootWeb.ID)
             {
               SPWeb parentSite = personalPermissions.ParentWeb;
               using (parentSite)

@@ -185,7 +185,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
 
                 // Create a new SubWeb 
                 using (SPWeb parentWeb = SharePointHelpers.GetWeb(new Guid(ddlClients.SelectedValue)))
-                using (SPWeb newSubWeb = parentWeb.Webs.Add(HttpUtility.UrlEncode(txtProjectName.Text.ToLower().Replace(" ", string.Empty).Replace("&", string.Empty)), txtProjectName.Text, "This is the project site for " + ddlClients.SelectedItem.Text + " " + txtProjectName.Text + ".", 1033, defaultTemplate, true, false))
+                using (SPWeb newSubWeb = parentWeb.Webs.Add(SharePointHelpers.GetWebUrlName(txtProjectName.Text.ToLower().Replace(" ", string.Empty).Replace("&", string.Empty)), txtProjectName.Text, "This is the project site for " + ddlClients.SelectedItem.Text + " " + txtProjectName.Text + ".", 1033, defaultTemplate, true, false))
                 {
                     // Break Role Inheritance
                     if (!newSubWeb.HasUniqueRoleAssignments)
@@ -292,14 +292,15 @@ namespace Catalyst.SharePoint.WebParts.UserControls
                         }
                     }
 
-                    // Commit
+                    // Commit, also when a user could not be added: the project stands and its errors are shown
                     try
                     {
-                        if (string.IsNullOrEmpty(litError.Text))
+                        newSubWeb.Update();
+                        parentWeb.Update();
+                        if (!string.IsNullOrEmpty(litError.Text))
+                            litError.Text += GetCreatedSiteText(newSubWeb.ID.ToString());
+                        else
                         {
-                            newSubWeb.Update();
-                            parentWeb.Update();
-
                             // Redirect to an sucess page - Strip URLQueryString if already exists
                             string Url = Request.Url.ToString();
                             if (Url.Contains("?"))

@@ -18,11 +18,14 @@ namespace Catalyst.SharePoint.WebParts.UserControls
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            // Get all users
-            MembershipUserCollection users = ProviderHelpers.NewProvider().GetAllUsers(HybridProvider.ProviderType.Both);
-            foreach (MembershipUser user in users)
-                // We store the Email in the Value property of the ListItem, since UserNames are not reliably unique
-                ddlUsers.Items.Add(new ListItem(user.UserName, user.Email));
+            // Get all users once: a postback restores them from view state
+            if (!Page.IsPostBack)
+            {
+                MembershipUserCollection users = ProviderHelpers.NewProvider().GetAllUsers(HybridProvider.ProviderType.Both);
+                foreach (MembershipUser user in users)
+                    // We store the Email in the Value property of the ListItem, since UserNames are not reliably unique
+                    ddlUsers.Items.Add(new ListItem(user.UserName, user.Email));
+            }
         }
 
         protected void btnOK_Click(object sender, EventArgs e)
@@ -59,11 +62,10 @@ namespace Catalyst.SharePoint.WebParts.UserControls
                     Dictionary<string, string> lre = new Dictionary<string, string>();
                     lre.Add("<% Password %>", txtPassword.Text);
                     lre.Add("<% UserName %>", ddlUsers.SelectedItem.Text);
-                    System.Net.Mail.MailMessage msg = md.CreateMailMessage(ddlUsers.SelectedValue, lre, this);
-
+                    using (System.Net.Mail.MailMessage msg = md.CreateMailMessage(ddlUsers.SelectedValue, lre, this))
                     // Send through the configured default email server
-                    SmtpClient smtpClient = new SmtpClient();
-                    smtpClient.Send(msg);
+                    using (SmtpClient smtpClient = new SmtpClient())
+                        smtpClient.Send(msg);
                 }
 
                 // Success!
