@@ -6,7 +6,7 @@ namespace Catalyst.SharePoint.Authorization
 {
     /// <summary>
     /// Per-application store of directory lookups, kept as one object in the ASP.NET cache; callers
-    /// must store it again to refresh its expiry.
+    /// change it in place, and its expiry is not refreshed.
     /// </summary>
     public class ADGroupCache
     {
