@@ -99,9 +99,10 @@ namespace Catalyst.SharePoint.Profiles
             string[] parts = data.Split(new char[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
             foreach (string part in parts)
             {
-                if (props[part.Substring(0, part.LastIndexOf("="))] == null)
+                SettingsProperty property = props[part.Substring(0, part.LastIndexOf("="))];
+                if (property == null)
                     continue;
-                SettingsPropertyValue spv = new SettingsPropertyValue(props[part.Substring(0, part.LastIndexOf("="))]);
+                SettingsPropertyValue spv = new SettingsPropertyValue(property);
                 spv.PropertyValue = (object)part.Substring(part.LastIndexOf("=") + 1);
                 spvc.Add(spv);
             }
