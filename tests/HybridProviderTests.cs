@@ -38,18 +38,14 @@ namespace Catalyst.SharePoint.Tests
         }
 
         [Fact]
-        public void UsersAreListedByStoreUnderEveryName()
+        public void UsersAreListedByStore()
         {
             HybridProvider provider = ProviderHelpers.NewProvider();
             string client = NewClient(provider);
 
-            foreach (ProviderType directory in new[] { ProviderType.Internal, ProviderType.AD, ProviderType.Oracle })
-                Assert.Equal(new[] { "bwhite", "jsmith", "mjones" }, provider.GetAllUsers(directory).Cast<MembershipUser>().Select(u => u.UserName).OrderBy(u => u));
-            foreach (ProviderType sql in new[] { ProviderType.External, ProviderType.Membership, ProviderType.SharePoint })
-            {
-                Assert.NotNull(provider.GetAllUsers(sql)[client]);
-                Assert.Null(provider.GetAllUsers(sql)["jsmith"]);
-            }
+            Assert.Equal(new[] { "bwhite", "jsmith", "mjones" }, provider.GetAllUsers(ProviderType.Internal).Cast<MembershipUser>().Select(u => u.UserName).OrderBy(u => u));
+            Assert.NotNull(provider.GetAllUsers(ProviderType.External)[client]);
+            Assert.Null(provider.GetAllUsers(ProviderType.External)["jsmith"]);
             MembershipUserCollection both = provider.GetAllUsers(ProviderType.Both);
             Assert.NotNull(both[client]);
             Assert.Equal("jsmith@example.com", both["jsmith"].Email);

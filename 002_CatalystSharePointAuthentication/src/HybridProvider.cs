@@ -22,18 +22,13 @@ namespace Catalyst.SharePoint.Authentication
     public class HybridProvider : MembershipProvider
     {
         /// <summary>
-        /// Internal are the directory accounts (also called AD and Oracle), External the SQL
-        /// accounts (also called Membership and SharePoint).
+        /// Internal are the directory accounts, External the SQL accounts.
         /// </summary>
         public enum ProviderType
         {
             Internal,
             External,
-            Both,
-            AD = Internal,
-            Oracle = Internal,
-            Membership = External,
-            SharePoint = External
+            Both
         }
 
         private SqlMembershipProvider _sqlProvider = new SqlMembershipProvider();

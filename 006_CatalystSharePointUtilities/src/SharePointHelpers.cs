@@ -16,9 +16,7 @@ namespace Catalyst.SharePoint.Utilities
             Warning,
             Error,
             Success,
-            Completion,
-            error = Error,
-            success = Success
+            Completion
         }
 
         public static SPSite NewSite()

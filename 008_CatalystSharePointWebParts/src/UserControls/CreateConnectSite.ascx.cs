@@ -29,20 +29,20 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
         protected void btnCreateSite_Click(object sender, EventArgs e) {
             litError.Text = string.Empty;
             if (string.IsNullOrEmpty(txtClientName.Text)) {
-                litError.Text = SharePointHelpers.SetText("Please enter a name for the Client.", SharePointHelpers.CaptionType.error);
+                litError.Text = SharePointHelpers.SetText("Please enter a name for the Client.", SharePointHelpers.CaptionType.Error);
                 return;
             }
             if (cblClientUsers.Items.Count == 0) {
-                litError.Text = SharePointHelpers.SetText("Please select at least one User to add to the Client Site.", SharePointHelpers.CaptionType.error);
+                litError.Text = SharePointHelpers.SetText("Please select at least one User to add to the Client Site.", SharePointHelpers.CaptionType.Error);
                 return;
             }
             if (chkProject.Checked) {
                 if (string.IsNullOrEmpty(txtProjectName.Text)) {
-                    litError.Text = SharePointHelpers.SetText("Please enter a name for the Project.", SharePointHelpers.CaptionType.error);
+                    litError.Text = SharePointHelpers.SetText("Please enter a name for the Project.", SharePointHelpers.CaptionType.Error);
                     return;
                 }
                 if (cblProjectUsers.Items.Count == 0 && !chkInheritPermissions.Checked) {
-                    litError.Text = SharePointHelpers.SetText("Please select at least one User to add to the Project Site.", SharePointHelpers.CaptionType.error);
+                    litError.Text = SharePointHelpers.SetText("Please select at least one User to add to the Project Site.", SharePointHelpers.CaptionType.Error);
                     return;
                 }
             }
@@ -122,7 +122,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                                     user.Email, user.UserName, "This user was added via CreateConnectSite on " + DateTime.Now.ToString());
                             } catch (Exception ex) {
                                 litError.Text += SharePointHelpers.SetText("Unable to add user: " + li.Text.Substring(0, li.Text.LastIndexOf(" (")) + ": " + ex.ToString() + "<br />",
-                                    SharePointHelpers.CaptionType.error);
+                                    SharePointHelpers.CaptionType.Error);
                             }
                         }
                         everything.Update();
@@ -165,7 +165,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                                                     user.Email, user.UserName, "This user was added via CreateConnectSite on " + DateTime.Now.ToString());
                                             } catch (Exception ex) {
                                                 litError.Text += SharePointHelpers.SetText("Unable to add user: " + li.Text.Substring(0, li.Text.LastIndexOf(" (")) + ": " + ex.ToString() + "<br />",
-                                                    SharePointHelpers.CaptionType.error);
+                                                    SharePointHelpers.CaptionType.Error);
                                             }
                                         }
                                     } else {
@@ -181,7 +181,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                                                     user.Email, user.UserName, "This user was added via CreateConnectSite on " + DateTime.Now.ToString());
                                             } catch (Exception ex) {
                                                 litError.Text += SharePointHelpers.SetText("Unable to add user: " + li.Text.Substring(0, li.Text.LastIndexOf(" (")) + ": " + ex.ToString() + "<br />",
-                                                    SharePointHelpers.CaptionType.error);
+                                                    SharePointHelpers.CaptionType.Error);
                                             }
                                         }
                                     }
@@ -200,7 +200,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                             Response.Redirect(currentLocation + "?CreateText=" + HttpUtility.UrlEncode(url.ToString()));
                 }
             } catch (Exception ex) {
-                litError.Text += SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.error);
+                litError.Text += SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.Error);
             }
         }
 
@@ -213,7 +213,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
         protected void lnkClientRemoveSelectedUsers_Click(object sender, EventArgs e) {
             litError.Text = string.Empty;
             if (cblClientUsers.SelectedIndex < 0) {
-                litError.Text = SharePointHelpers.SetText("Please select a User to remove from the Client Site.", SharePointHelpers.CaptionType.error);
+                litError.Text = SharePointHelpers.SetText("Please select a User to remove from the Client Site.", SharePointHelpers.CaptionType.Error);
                 return;
             }            
             ArrayList remove = new ArrayList();
@@ -236,12 +236,12 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
         protected void lnkAddConsultant_Click(object sender, EventArgs e) {
             litError.Text = string.Empty;
             if (string.IsNullOrEmpty(ddlConsultants.SelectedValue)) {
-                litError.Text = SharePointHelpers.SetText("Please select a Consultant.", SharePointHelpers.CaptionType.error);
+                litError.Text = SharePointHelpers.SetText("Please select a Consultant.", SharePointHelpers.CaptionType.Error);
                 return;
             }
             if (UserAlreadyExistsInRole(ddlConsultants.SelectedItem.Text, ddlConsultantPermissions.SelectedValue, cblClientUsers.Items)) {
                 litError.Text = SharePointHelpers.SetText(ddlConsultants.SelectedItem.Text + " already has " +
-                    ddlConsultantPermissions.SelectedValue + " permissions.", SharePointHelpers.CaptionType.error);
+                    ddlConsultantPermissions.SelectedValue + " permissions.", SharePointHelpers.CaptionType.Error);
                 return;
             }
             try {
@@ -250,19 +250,19 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                     ddlConsultants.SelectedValue));
                 BuildProjectUsers(new ListItem(ddlConsultants.SelectedItem.Text, ddlConsultants.SelectedValue), false);
             } catch (Exception ex) {
-                litError.Text = SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.error);
+                litError.Text = SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.Error);
             }
         }
 
         protected void lnkAddClient_Click(object sender, EventArgs e) {
             litError.Text = string.Empty;
             if (string.IsNullOrEmpty(ddlClients.SelectedValue)) {
-                litError.Text = SharePointHelpers.SetText("Please select a Client.", SharePointHelpers.CaptionType.error);
+                litError.Text = SharePointHelpers.SetText("Please select a Client.", SharePointHelpers.CaptionType.Error);
                 return;
             }
             if (UserAlreadyExistsInRole(ddlClients.SelectedItem.Text, ddlClientPermissions.SelectedValue, cblClientUsers.Items)) {
                 litError.Text = SharePointHelpers.SetText(ddlClients.SelectedItem.Text + " already has " +
-                    ddlClientPermissions.SelectedValue + " permissions.", SharePointHelpers.CaptionType.error);
+                    ddlClientPermissions.SelectedValue + " permissions.", SharePointHelpers.CaptionType.Error);
                 return;
             }
             try {
@@ -271,19 +271,19 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                     ddlClients.SelectedValue));
                 BuildProjectUsers(new ListItem(ddlClients.SelectedItem.Text, ddlClients.SelectedValue), false);
             } catch (Exception ex) {
-                litError.Text = SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.error);
+                litError.Text = SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.Error);
             }
         }
 
         protected void lnkAddProjectUser_Click(object sender, EventArgs e) {
             litError.Text = string.Empty;
             if (ddlProjectUsers.SelectedItem == null) {
-                litError.Text = SharePointHelpers.SetText("Please select a User to add to the Project Site.", SharePointHelpers.CaptionType.error);
+                litError.Text = SharePointHelpers.SetText("Please select a User to add to the Project Site.", SharePointHelpers.CaptionType.Error);
                 return;
             }
             if (UserAlreadyExistsInRole(ddlProjectUsers.SelectedItem.Text, ddlProjectPermissions.SelectedValue, cblProjectUsers.Items)) {
                 litError.Text = SharePointHelpers.SetText(ddlProjectUsers.SelectedItem.Text + " already has " +
-                    ddlProjectPermissions.SelectedValue + " permissions.", SharePointHelpers.CaptionType.error);
+                    ddlProjectPermissions.SelectedValue + " permissions.", SharePointHelpers.CaptionType.Error);
                 return;
             }
             try {
@@ -291,7 +291,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                 cblProjectUsers.Items.Add(new ListItem(string.Format("{0} ({1})", ddlProjectUsers.SelectedItem.Text, ddlProjectPermissions.SelectedValue),
                     ddlProjectUsers.SelectedValue));
             } catch (Exception ex) {
-                litError.Text = SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.error);
+                litError.Text = SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.Error);
             }
         }
 
@@ -303,7 +303,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
         protected void lnkRemoveSelectedUsersProject_Click(object sender, EventArgs e) {
             litError.Text = string.Empty;
             if (cblProjectUsers.SelectedIndex < 0) {
-                litError.Text = SharePointHelpers.SetText("Please select a User to remove from the Project Site.", SharePointHelpers.CaptionType.error);
+                litError.Text = SharePointHelpers.SetText("Please select a User to remove from the Project Site.", SharePointHelpers.CaptionType.Error);
                 return;
             }
             ArrayList remove = new ArrayList();
@@ -336,7 +336,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                     using (SPWeb createdWeb = SharePointHelpers.GetWeb(new Guid(webId)))
                         text.Append(GetSiteURL(createdWeb) + "  ");
                 }
-                return SharePointHelpers.SetText(text.ToString(), SharePointHelpers.CaptionType.success);
+                return SharePointHelpers.SetText(text.ToString(), SharePointHelpers.CaptionType.Success);
             } catch (Exception) {
                 return string.Empty;
             }
@@ -362,20 +362,20 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                     foreach(SPUser admin in root.SiteAdministrators)
                         admins.Add(admin.Name);
                 }
-                MembershipUserCollection users = provider.GetAllUsers(HybridProvider.ProviderType.AD);
+                MembershipUserCollection users = provider.GetAllUsers(HybridProvider.ProviderType.Internal);
                 foreach (MembershipUser user in users) {
                     if (admins.Contains(user.UserName))
                         continue;
                     ddlConsultants.Items.Add(new ListItem(user.UserName, user.Email));
                 }
-                users = provider.GetAllUsers(HybridProvider.ProviderType.Membership);
+                users = provider.GetAllUsers(HybridProvider.ProviderType.External);
                 foreach (MembershipUser user in users) {
                     if (admins.Contains(user.UserName))
                         continue;
                     ddlClients.Items.Add(new ListItem(user.UserName, user.Email));
                 }
             } catch (Exception ex) {
-                litError.Text = SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.error);
+                litError.Text = SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.Error);
             }
         }
 
@@ -434,7 +434,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                     }
                 }
             } catch (Exception ex) {
-                litError.Text += "<br />" + SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.error);
+                litError.Text += "<br />" + SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.Error);
             }
         }
     }

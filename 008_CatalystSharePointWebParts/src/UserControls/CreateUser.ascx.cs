@@ -229,7 +229,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
             adminUserNames.Add(admin.Name);
         }
 
-        MembershipUserCollection membershipUsers = hybridProvider.GetAllUsers(HybridProvider.ProviderType.Oracle);
+        MembershipUserCollection membershipUsers = hybridProvider.GetAllUsers(HybridProvider.ProviderType.Internal);
         foreach (MembershipUser member in membershipUsers)
         {
           if (!adminUserNames.Contains(member.UserName))
@@ -238,7 +238,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
           }
         }
 
-        membershipUsers = hybridProvider.GetAllUsers(HybridProvider.ProviderType.SharePoint);
+        membershipUsers = hybridProvider.GetAllUsers(HybridProvider.ProviderType.External);
         foreach (MembershipUser member in membershipUsers)
         {
           if (!adminUserNames.Contains(member.UserName))
