@@ -12,9 +12,9 @@ namespace Catalyst.SharePoint.Tests
             ADGroupCache cache = new ADGroupCache();
 
             Assert.Null(cache.RoleContainsUser("Consultants", "jsmith"));
-            cache.CacheRollUsers("Consultants", new List<string>());
+            cache.CacheRoleUsers("Consultants", new List<string>());
             Assert.False(cache.RoleContainsUser("Consultants", "jsmith"));
-            cache.CacheRollUsers("Consultants", new List<string> { "jsmith" });
+            cache.CacheRoleUsers("Consultants", new List<string> { "jsmith" });
             Assert.True(cache.RoleContainsUser("Consultants", "jsmith"));
             Assert.Equal(new[] { "jsmith" }, cache.GetUsersInRole("Consultants"));
 
@@ -31,7 +31,7 @@ namespace Catalyst.SharePoint.Tests
             ADGroupCache cache = new ADGroupCache();
 
             Assert.Empty(cache.GetRolesForUser("jsmith"));
-            cache.CacheUserRolls("jsmith", new List<string> { "Developers" });
+            cache.CacheUserRoles("jsmith", new List<string> { "Developers" });
             Assert.Equal(new[] { "Developers" }, cache.GetRolesForUser("jsmith"));
             Assert.Empty(cache.GetUsersInRole("Nobody"));
             Assert.Null(cache.RoleContainsUser("Other", "jsmith"));

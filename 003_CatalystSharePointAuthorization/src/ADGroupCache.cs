@@ -24,7 +24,7 @@ namespace Catalyst.SharePoint.Authorization
             AllGroups = new List<string>();
         }
 
-        public void CacheUserRolls(string userName, List<string> roles)
+        public void CacheUserRoles(string userName, List<string> roles)
         {
             if (_userRoles.ContainsKey(userName))
             {
@@ -38,7 +38,7 @@ namespace Catalyst.SharePoint.Authorization
             }
         }
 
-        public void CacheRollUsers(string roleName, List<string> users)
+        public void CacheRoleUsers(string roleName, List<string> users)
         {
             if (_roleUsers.ContainsKey(roleName))
             {

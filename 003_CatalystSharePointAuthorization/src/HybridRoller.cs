@@ -70,19 +70,19 @@ namespace Catalyst.SharePoint.Authorization
 
                 if (users.Length == 0)
                 {
-                    ADGroupCache cash = GetCache();
+                    ADGroupCache cache = GetCache();
 
                     // RoleContainsUser only tells whether the role's members were fetched;
                     // usernameToMatch has no effect on the HasValue check.
-                    if (!cash.RoleContainsUser(roleName, usernameToMatch).HasValue)
+                    if (!cache.RoleContainsUser(roleName, usernameToMatch).HasValue)
                     {
-                        cash.CacheRollUsers(roleName, new List<string>(_adRoleProvider.GetUsersInRole(roleName)));
-                        SetCache(cash);
+                        cache.CacheRoleUsers(roleName, new List<string>(_adRoleProvider.GetUsersInRole(roleName)));
+                        SetCache(cache);
                     }
 
                     List<string> filteredUsers = new List<string>();
 
-                    foreach (string user in cash.GetUsersInRole(roleName))
+                    foreach (string user in cache.GetUsersInRole(roleName))
                     {
                         // Same case-sensitive substring match as the directory provider, applied
                         // to the cached list.
@@ -110,18 +110,18 @@ namespace Catalyst.SharePoint.Authorization
             {
                 List<string> allGroups = new List<string>(_sqlRoleProvider.GetAllRoles());
 
-                ADGroupCache cash = GetCache();
+                ADGroupCache cache = GetCache();
 
                 // An empty cached list is taken as "not loaded", so a directory with no groups is
                 // queried on every call.
-                if (cash.AllGroups.Count == 0)
+                if (cache.AllGroups.Count == 0)
                 {
-                    cash.AllGroups = new List<string>(_adRoleProvider.GetAllRoles());
-                    SetCache(cash);
+                    cache.AllGroups = new List<string>(_adRoleProvider.GetAllRoles());
+                    SetCache(cache);
                 }
 
                 // SQL roles and directory groups are concatenated without removing duplicates.
-                allGroups.AddRange(cash.AllGroups);
+                allGroups.AddRange(cache.AllGroups);
 
                 return allGroups.ToArray();
             }
@@ -140,17 +140,17 @@ namespace Catalyst.SharePoint.Authorization
 
                 if (roles.Length == 0)
                 {
-                    ADGroupCache cash = GetCache();
+                    ADGroupCache cache = GetCache();
 
                     // An empty result from the directory is cached as empty and so is fetched
                     // again on the next call.
-                    if (cash.GetRolesForUser(username).Count == 0)
+                    if (cache.GetRolesForUser(username).Count == 0)
                     {
-                        cash.CacheUserRolls(username, new List<string>(_adRoleProvider.GetRolesForUser(username)));
-                        SetCache(cash);
+                        cache.CacheUserRoles(username, new List<string>(_adRoleProvider.GetRolesForUser(username)));
+                        SetCache(cache);
                     }
 
-                    return cash.GetRolesForUser(username).ToArray();
+                    return cache.GetRolesForUser(username).ToArray();
                 }
                 else 
                 { 
@@ -172,15 +172,15 @@ namespace Catalyst.SharePoint.Authorization
 
                 if (users.Length == 0)
                 {
-                    ADGroupCache cash = GetCache();
+                    ADGroupCache cache = GetCache();
 
-                    if (cash.GetUsersInRole(roleName).Count == 0)
+                    if (cache.GetUsersInRole(roleName).Count == 0)
                     {
-                        cash.CacheRollUsers(roleName, new List<string>(_adRoleProvider.GetUsersInRole(roleName)));
-                        SetCache(cash);
+                        cache.CacheRoleUsers(roleName, new List<string>(_adRoleProvider.GetUsersInRole(roleName)));
+                        SetCache(cache);
                     }
 
-                    return cash.GetUsersInRole(roleName).ToArray();
+                    return cache.GetUsersInRole(roleName).ToArray();
                 }
                 else
                 {
@@ -204,9 +204,9 @@ namespace Catalyst.SharePoint.Authorization
 
                 if (!result)
                 {
-                    ADGroupCache cash = GetCache();
+                    ADGroupCache cache = GetCache();
 
-                    bool? exists = cash.IsUserInRole(username, roleName);
+                    bool? exists = cache.IsUserInRole(username, roleName);
 
                     if (exists.HasValue)
                     {
@@ -216,10 +216,10 @@ namespace Catalyst.SharePoint.Authorization
                     {
                         // Both true and false are cached, so a negative answer holds until the
                         // cache item expires.
-                        cash.CacheUserIsInRole(username, roleName, _adRoleProvider.IsUserInRole(username, roleName));
-                        SetCache(cash);
+                        cache.CacheUserIsInRole(username, roleName, _adRoleProvider.IsUserInRole(username, roleName));
+                        SetCache(cache);
 
-                        return cash.IsUserInRole(username, roleName).Value;
+                        return cache.IsUserInRole(username, roleName).Value;
                     }
                 }
                 else
@@ -248,17 +248,17 @@ namespace Catalyst.SharePoint.Authorization
 
                 if (!result)
                 {
-                    ADGroupCache cash = GetCache();
+                    ADGroupCache cache = GetCache();
 
-                    if (cash.AllGroups.Count == 0)
+                    if (cache.AllGroups.Count == 0)
                     {
-                        cash.AllGroups = new List<string>(_adRoleProvider.GetAllRoles());
-                        SetCache(cash);
+                        cache.AllGroups = new List<string>(_adRoleProvider.GetAllRoles());
+                        SetCache(cache);
                     }
 
                     // Cached group check is case-sensitive, although the directory provider's own
                     // RoleExists is not.
-                    return cash.RoleExists(roleName);
+                    return cache.RoleExists(roleName);
                 }
                 else
                 {
@@ -287,16 +287,17 @@ namespace Catalyst.SharePoint.Authorization
             
             // Between the check and this read the item may have expired or been removed, in which
             // case null is returned.
-            return (ADGroupCache)HttpContext.Current.Cache[cacheName];        }
+            return (ADGroupCache)HttpContext.Current.Cache[cacheName];
+        }
 
-        private void SetCache(ADGroupCache cash)
+        private void SetCache(ADGroupCache cache)
         {
             string cacheName = GetCacheName();
 
             // The cached object was changed in place: it is stored again only when it has gone,
             // since a new entry would restart the expiry window and keep stale answers alive.
             if (HttpContext.Current.Cache[cacheName] == null)
-                HttpContext.Current.Cache.Add(cacheName, cash, null, DateTime.Now.AddHours(GetExpirationHours()), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
+                HttpContext.Current.Cache.Add(cacheName, cache, null, DateTime.Now.AddHours(GetExpirationHours()), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
         }
 
         private int GetExpirationHours()
