@@ -24,7 +24,7 @@ namespace Catalyst.SharePoint.Authentication
         /// <summary>
         /// Builds an app key = value entry for the appSettings of the web.config and adds it to or removes it from the web app
         /// </summary>
-        public static void BuildAppSetting(string key, string value, SPWebApplication app, bool trueToAddFalseToRemove, ref uint sequence, bool addToCentralADmin = false)
+        public static void BuildAppSetting(string key, string value, SPWebApplication app, bool trueToAddFalseToRemove, ref uint sequence, bool addToCentralAdmin = false)
         {
             // The name is an XPath predicate on the key, relative to appSettings, so a second add
             // with the same key finds the existing node instead of adding a duplicate.
@@ -37,15 +37,15 @@ namespace Catalyst.SharePoint.Authentication
                     );
 
             if (trueToAddFalseToRemove)
-                AddMod(app, m, addToCentralADmin);
+                AddMod(app, m, addToCentralAdmin);
             else
-                RemoveMod(app, m, addToCentralADmin);
+                RemoveMod(app, m, addToCentralAdmin);
         }
 
         /// <summary>
         /// A providerName is written only when one is given: SQL Server's own provider needs none.
         /// </summary>
-        public static void BuildConnectionString(string name, string connectionString, SPWebApplication app, bool trueToAddFalseToRemove, ref uint sequence, bool addToCetnralAdmin, string providerName = null)
+        public static void BuildConnectionString(string name, string connectionString, SPWebApplication app, bool trueToAddFalseToRemove, ref uint sequence, bool addToCentralAdmin, string providerName = null)
         {
 
             var m = BuildModification(
@@ -59,9 +59,9 @@ namespace Catalyst.SharePoint.Authentication
                     );
 
             if (trueToAddFalseToRemove)
-                AddMod(app, m, addToCetnralAdmin);
+                AddMod(app, m, addToCentralAdmin);
             else
-                RemoveMod(app, m, addToCetnralAdmin);
+                RemoveMod(app, m, addToCentralAdmin);
         }
 
         public static void BuildAssembly(string assembly, SPWebApplication app, bool trueToAddFalseToRemove, ref uint sequence, bool addToCentralAdmin = false)
@@ -103,7 +103,7 @@ namespace Catalyst.SharePoint.Authentication
 
             if (addToCentralAdmin)
             {
-                SPWebApplication centralAdmin = (SPWebApplication)GetCentralAdminWebApp(app);
+                SPWebApplication centralAdmin = GetCentralAdminWebApp(app);
                 centralAdmin.WebConfigModifications.Add(mod);
             }
         }
@@ -118,7 +118,7 @@ namespace Catalyst.SharePoint.Authentication
 
             if (addToCentralAdmin)
             {
-                SPWebApplication centralAdmin = (SPWebApplication)GetCentralAdminWebApp(app);
+                SPWebApplication centralAdmin = GetCentralAdminWebApp(app);
                 RemoveMatching(centralAdmin.WebConfigModifications, mod);
             }
         }
@@ -140,8 +140,8 @@ namespace Catalyst.SharePoint.Authentication
         public static void ApplyMods(SPWebApplication app)
         {
             app.WebService.ApplyWebConfigModifications();
-            SPWebApplication CentralAdminWebApp = (SPWebApplication)GetCentralAdminWebApp(app);
-            CentralAdminWebApp.WebService.ApplyWebConfigModifications();
+            SPWebApplication centralAdmin = GetCentralAdminWebApp(app);
+            centralAdmin.WebService.ApplyWebConfigModifications();
         }
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace Catalyst.SharePoint.Authentication
         {
             app.WebConfigModifications.Clear();
 
-            SPWebApplication centralAdmin = (SPWebApplication)GetCentralAdminWebApp(app);
+            SPWebApplication centralAdmin = GetCentralAdminWebApp(app);
             centralAdmin.WebConfigModifications.Clear();
         }
 
