@@ -7,10 +7,9 @@ namespace Catalyst.SharePoint.Controls
 
     public class PictureControl : BaseControl
     {
-        // Methods
         public PictureControl() { }
 
-        public PictureControl(string name, string value, bool isRequired, string displayName, string serviceMethod_URL): base(name, value, isRequired, displayName, serviceMethod_URL) { }
+        public PictureControl(string name, string value, bool isRequired, string displayName, string serviceURL): base(name, value, isRequired, displayName, serviceURL) { }
 
         protected override void OnPreRender(EventArgs e)
         {

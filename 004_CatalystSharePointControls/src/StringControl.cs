@@ -9,9 +9,8 @@ namespace Catalyst.SharePoint.Controls
     /// </summary>
     public class StringControl : BaseControl
     {
-        // Methods
         public StringControl() { }
 
-        public StringControl(string name, string value, bool isRequired, string displayName, string serviceMethod_URL) : base(name, value, isRequired, displayName, serviceMethod_URL) { }
+        public StringControl(string name, string value, bool isRequired, string displayName, string serviceURL) : base(name, value, isRequired, displayName, serviceURL) { }
     }
 }
