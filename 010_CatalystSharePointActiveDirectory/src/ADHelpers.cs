@@ -10,30 +10,21 @@ namespace Catalyst.SharePoint.ActiveDirectory
     {
         public static string GetPropertyFromOtherProperty(string propSearchName, string propSearchValue, string propReturnName)
         {
-            try
+            using (DirectoryEntry entry = GetDirectoryEntry(ConfigurationManager.ConnectionStrings["LocalAdServer"].ConnectionString, ConfigurationManager.AppSettings["ADDomainBlackslashUsername"], ConfigurationManager.AppSettings["ADPassword"]))
             {
-                using (DirectoryEntry entry = GetDirectoryEntry(ConfigurationManager.ConnectionStrings["LocalAdServer"].ConnectionString, ConfigurationManager.AppSettings["ADDomainBlackslashUsername"], ConfigurationManager.AppSettings["ADPassword"]))
-                {
-                    DirectorySearcher search = new DirectorySearcher(entry);
-                    // Only the search value is escaped; the attribute name is inserted as given.
-                    search.Filter = string.Format("({0}={1})", propSearchName, EscapeLdapFilterValue(propSearchValue));
-                    search.PropertiesToLoad.Add(propReturnName);
-                    SearchResult result = search.FindOne();
+                DirectorySearcher search = new DirectorySearcher(entry);
+                // Only the search value is escaped; the attribute name is inserted as given.
+                search.Filter = string.Format("({0}={1})", propSearchName, EscapeLdapFilterValue(propSearchValue));
+                search.PropertiesToLoad.Add(propReturnName);
+                SearchResult result = search.FindOne();
 
-                    // More than one value for the requested attribute is treated the same as no
-                    // match.
-                    if (result != null && result.Properties[propReturnName].Count == 1)
-                        return result.Properties[propReturnName][0].ToString();
-                    else
-                        return "User not found.";
-                }
+                // More than one value for the requested attribute is treated the same as no
+                // match.
+                if (result != null && result.Properties[propReturnName].Count == 1)
+                    return result.Properties[propReturnName][0].ToString();
+                else
+                    return "User not found.";
             }
-            catch (Exception)
-            {
-                // Errors are passed on, never returned as if they were the found value.
-                throw;
-            }
-
         }
         public static DirectoryEntry GetDirectoryEntry(string path, string username, string password)
         {
