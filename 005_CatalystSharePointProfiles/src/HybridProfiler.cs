@@ -220,7 +220,7 @@ namespace Catalyst.SharePoint.Profiles
                     else
                     {
                         // A value missing from both forms becomes an empty string, never null.
-                        spv2.PropertyValue = (object)string.Empty;
+                        spv2.PropertyValue = string.Empty;
                     }
                     // Restores the configured type; the lookup throws if a returned name is not in
                     // the requested collection.
@@ -241,18 +241,9 @@ namespace Catalyst.SharePoint.Profiles
                     SettingsPropertyValue pValue = new SettingsPropertyValue(
                          new SettingsProperty(adProperties[i]));
 
-                    try
-                    {
-                        // Each property is looked up in the directory by account name, one query
-                        // per property.
-                        pValue.PropertyValue = ADHelpers.GetPropertyFromOtherProperty("samaccountname", username, adProperties[i].Name);
-                    }
-                    catch (Exception)
-                    {
-                        // A failed lookup fails the whole read, rather than showing the error as
-                        // the property's value.
-                        throw;
-                    }
+                    // Each property is looked up in the directory by account name, one query per
+                    // property; a failed lookup fails the whole read.
+                    pValue.PropertyValue = ADHelpers.GetPropertyFromOtherProperty("samaccountname", username, adProperties[i].Name);
 
                     spvc.Add(pValue);
                 }
@@ -263,7 +254,7 @@ namespace Catalyst.SharePoint.Profiles
                     // string.
                     if (spv.PropertyValue == null || spv.PropertyValue.ToString().ToLower().Equals("null"))
                     {
-                        spv.PropertyValue = (object)string.Empty;
+                        spv.PropertyValue = string.Empty;
                     }
                     cleanedProps.Add(spv);
                 }

@@ -30,18 +30,18 @@ namespace Catalyst.SharePoint.Profiles
             SettingsPropertyCollection collection = new SettingsPropertyCollection();
             foreach (ProfilePropertySettings settings in profileSection.PropertySettings)
             {
-                SettingsProperty property1 = new SettingsProperty(settings.Name);
-                property1.DefaultValue = settings.DefaultValue;
+                SettingsProperty property = new SettingsProperty(settings.Name);
+                property.DefaultValue = settings.DefaultValue;
                 // A type of the site's own assemblies may be named without its assembly. An
                 // unresolvable type name falls back to string rather than failing.
-                property1.PropertyType = System.Type.GetType(settings.Type) ?? System.Web.Compilation.BuildManager.GetType(settings.Type, false);
-                if (property1.PropertyType == null)
+                property.PropertyType = System.Type.GetType(settings.Type) ?? System.Web.Compilation.BuildManager.GetType(settings.Type, false);
+                if (property.PropertyType == null)
                 {
-                    property1.PropertyType = typeof(string);
+                    property.PropertyType = typeof(string);
                 }
                 if (!string.IsNullOrEmpty(settings.CustomProviderData))
                 {
-                    property1.Attributes.Clear();
+                    property.Attributes.Clear();
                     // Custom provider data is parsed as key=value pairs split on ';'; empty
                     // entries are skipped.
                     string[] items = settings.CustomProviderData.Split(new char[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
@@ -53,10 +53,10 @@ namespace Catalyst.SharePoint.Profiles
                         }
                         // Splits on the last '=', so "a=b=c" gives key "a=b" and value "c"; a
                         // repeated key throws.
-                        property1.Attributes.Add(item.Substring(0, item.LastIndexOf("=")), item.Substring(item.LastIndexOf("=") + 1));
+                        property.Attributes.Add(item.Substring(0, item.LastIndexOf("=")), item.Substring(item.LastIndexOf("=") + 1));
                     }
                 }
-                collection.Add(property1);
+                collection.Add(property);
             }
             return collection;
         }
@@ -103,7 +103,7 @@ namespace Catalyst.SharePoint.Profiles
                 if (property == null)
                     continue;
                 SettingsPropertyValue spv = new SettingsPropertyValue(property);
-                spv.PropertyValue = (object)part.Substring(part.LastIndexOf("=") + 1);
+                spv.PropertyValue = part.Substring(part.LastIndexOf("=") + 1);
                 spvc.Add(spv);
             }
             return spvc;
