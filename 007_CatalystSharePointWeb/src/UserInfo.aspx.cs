@@ -48,7 +48,7 @@ namespace Catalyst.SharePoint.Web
                 string email = ProfileHelpers.GetPropertyValueByDisplayName(properties, "Email");
 
                 UpdateCurrentUsersWSSInfo(displayName, email);
-                UpdateWSSPrfofile(loginName);
+                UpdateWSSProfile(loginName);
 
                 if(isSqlUser)
                     UpdateSQLAccount(loginName, email);
@@ -245,7 +245,7 @@ namespace Catalyst.SharePoint.Web
             });
         }
 
-        private void UpdateWSSPrfofile(string loginName)
+        private void UpdateWSSProfile(string loginName)
         {
             int id = SPContext.Current.Web.CurrentUser.ID;
 

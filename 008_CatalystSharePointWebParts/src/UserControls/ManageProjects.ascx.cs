@@ -160,7 +160,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
                     if (ProjectTemplate == "DEFAULT")
                     {
                         // Use the Default Team Site template
-                        foreach (SPWebTemplate template in thisSite.GetWebTemplates((uint)1033))
+                        foreach (SPWebTemplate template in thisSite.GetWebTemplates(1033))
                         {
                             // Includes all Trailing characters
                             if (template.Name == "STS#0")
@@ -172,7 +172,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
                     }
                     else
                         // Use the Custom Template provided
-                        foreach (SPWebTemplate template in thisSite.GetCustomWebTemplates((uint)1033))
+                        foreach (SPWebTemplate template in thisSite.GetCustomWebTemplates(1033))
                         {
                             // Includes all Trailing characters
                             if (template.Name == ProjectTemplate)

@@ -59,10 +59,10 @@ namespace Catalyst.SharePoint.WebParts.UserControls
                     md.IsBodyHtml = true;
                     md.From = "webadmin@portal.example";
 
-                    Dictionary<string, string> lre = new Dictionary<string, string>();
-                    lre.Add("<% Password %>", txtPassword.Text);
-                    lre.Add("<% UserName %>", ddlUsers.SelectedItem.Text);
-                    using (System.Net.Mail.MailMessage msg = md.CreateMailMessage(ddlUsers.SelectedValue, lre, this))
+                    Dictionary<string, string> replacements = new Dictionary<string, string>();
+                    replacements.Add("<% Password %>", txtPassword.Text);
+                    replacements.Add("<% UserName %>", ddlUsers.SelectedItem.Text);
+                    using (System.Net.Mail.MailMessage msg = md.CreateMailMessage(ddlUsers.SelectedValue, replacements, this))
                     // Send through the configured default email server
                     using (SmtpClient smtpClient = new SmtpClient())
                         smtpClient.Send(msg);
