@@ -58,14 +58,10 @@ namespace Catalyst.SharePoint.WebParts.UserControls
     {
       if (!IsPostBack)
       {
-        SPSecurity.CodeToRunElevated workerPermissions = new SPSecurity.CodeToRunElevated(this.GetPermissions);
-        SPSecurity.CodeToRunElevated workerSites = new SPSecurity.CodeToRunElevated(this.GetClientSites);
-        SPSecurity.CodeToRunElevated workerUsers = new SPSecurity.CodeToRunElevated(this.GetAllUsers);
-        SPSecurity.CodeToRunElevated workerSPContext = new SPSecurity.CodeToRunElevated(this.UpdateFormForCurrentUser);
-        SPSecurity.RunWithElevatedPrivileges(workerPermissions);
-        SPSecurity.RunWithElevatedPrivileges(workerSites);
-        SPSecurity.RunWithElevatedPrivileges(workerUsers);
-        SPSecurity.RunWithElevatedPrivileges(workerSPContext);
+        SPSecurity.RunWithElevatedPrivileges(this.GetPermissions);
+        SPSecurity.RunWithElevatedPrivileges(this.GetClientSites);
+        SPSecurity.RunWithElevatedPrivileges(this.GetAllUsers);
+        SPSecurity.RunWithElevatedPrivileges(this.UpdateFormForCurrentUser);
 
         if (Request.QueryString["CreateUserText"] != null)
           this.litError.Text = SharePointHelpers.SetText(HttpUtility.HtmlEncode(Request.QueryString["CreateUserText"]), SharePointHelpers.CaptionType.Completion);
@@ -100,7 +96,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
       try
       {
         HybridProvider hybridProvider = ProviderHelpers.NewProvider();
-        this.lblNewPassword.Text = "New Password: " + ((MembershipProvider)hybridProvider).ResetPassword(this.ddlClients.SelectedItem.Text, this.txtSecretQuestionReset.Text);
+        this.lblNewPassword.Text = "New Password: " + hybridProvider.ResetPassword(this.ddlClients.SelectedItem.Text, this.txtSecretQuestionReset.Text);
         this.txtSecretQuestionReset.Text = "Secret Answer";
       }
       catch (Exception ex)
@@ -162,8 +158,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
       }
       else
       {
-        SPSecurity.CodeToRunElevated worker = new SPSecurity.CodeToRunElevated(this.CreateNewUser);
-        SPSecurity.RunWithElevatedPrivileges(worker);
+        SPSecurity.RunWithElevatedPrivileges(this.CreateNewUser);
       }
     }
 
@@ -177,10 +172,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
       {
         foreach (SPRoleDefinition definition in current.RoleDefinitions)
         {
-          if (definition.Name == "Limited Access")
-          {
-          }
-          else
+          if (definition.Name != "Limited Access")
             this.ddlPermissions.Items.Add(new ListItem(definition.Name));
         }
       }
@@ -354,7 +346,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
           if (this.rdoConsultants.Checked)
             user = ProviderHelpers.GetUserFromEmail(this.ddlConsultants.SelectedValue);
           if (this.rdoClients.Checked)
-            user = ((MembershipProvider)hybridProvider).GetUser(this.ddlClients.SelectedItem.Text, false);
+            user = hybridProvider.GetUser(this.ddlClients.SelectedItem.Text, false);
 
           if (user == null)
           {
@@ -367,7 +359,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
         else
         {
           MembershipCreateStatus status;
-          user = ((MembershipProvider)hybridProvider).CreateUser(this.txtUserName.Text, this.txtPassword.Text, this.txtEmail.Text, this.txtSecretQuestion.Text, this.txtSecretAnswer.Text, true, Guid.NewGuid(), out status);
+          user = hybridProvider.CreateUser(this.txtUserName.Text, this.txtPassword.Text, this.txtEmail.Text, this.txtSecretQuestion.Text, this.txtSecretAnswer.Text, true, Guid.NewGuid(), out status);
           if (user == null)
           {
             this.litError.Text = SharePointHelpers.SetText("Failed to create user: " + status.ToString(), SharePointHelpers.CaptionType.Error);
@@ -378,32 +370,28 @@ namespace Catalyst.SharePoint.WebParts.UserControls
         }
 
         // add the user to the default set of MOSS permissions.
-        SPWeb personalPermissions;
         if ((bool)this.ViewState["AdminUser"])
         {
-          personalPermissions = SharePointHelpers.GetWeb(new Guid(this.ddlSites.SelectedValue));
-          using (personalPermissions)
+          using (SPWeb web = SharePointHelpers.GetWeb(new Guid(this.ddlSites.SelectedValue)))
           {
-            personalPermissions.SiteGroups[personalPermissions.Title + "_Everyone"].AddUser(hybridProvider.Name + ":" + user.UserName, user.Email, user.UserName, "User added to group via CreateUser on " + DateTime.Now.ToShortDateString() + ".");
-            personalPermissions.SiteGroups[personalPermissions.Title + "_" + this.ddlPermissions.SelectedValue].AddUser(hybridProvider.Name + ":" + user.UserName, user.Email, user.UserName, "User added to group via CreateUser on " + DateTime.Now.ToShortDateString() + ".");
-            personalPermissions.Update();
+            web.SiteGroups[web.Title + "_Everyone"].AddUser(hybridProvider.Name + ":" + user.UserName, user.Email, user.UserName, "User added to group via CreateUser on " + DateTime.Now.ToShortDateString() + ".");
+            web.SiteGroups[web.Title + "_" + this.ddlPermissions.SelectedValue].AddUser(hybridProvider.Name + ":" + user.UserName, user.Email, user.UserName, "User added to group via CreateUser on " + DateTime.Now.ToShortDateString() + ".");
+            web.Update();
           }
         }
         else
         {
-          personalPermissions = SharePointHelpers.GetWeb(new Guid(this.ViewState["WebGuid"].ToString()));
-          using (personalPermissions)
+          using (SPWeb web = SharePointHelpers.GetWeb(new Guid(this.ViewState["WebGuid"].ToString())))
           {
-            personalPermissions.AllowUnsafeUpdates = true;
-            personalPermissions.SiteGroups[personalPermissions.Title + "_Everyone"].AddUser(hybridProvider.Name + ":" + user.UserName, user.Email, user.UserName, "User added to group via CreateUser on " + DateTime.Now.ToShortDateString() + ".");
-            personalPermissions.SiteGroups[personalPermissions.Title + "_" + this.ddlPermissions.SelectedValue].AddUser(hybridProvider.Name + ":" + user.UserName, user.Email, user.UserName, "User added to group via CreateUser on " + DateTime.Now.ToShortDateString() + ".");
-            personalPermissions.Update();
+            web.AllowUnsafeUpdates = true;
+            web.SiteGroups[web.Title + "_Everyone"].AddUser(hybridProvider.Name + ":" + user.UserName, user.Email, user.UserName, "User added to group via CreateUser on " + DateTime.Now.ToShortDateString() + ".");
+            web.SiteGroups[web.Title + "_" + this.ddlPermissions.SelectedValue].AddUser(hybridProvider.Name + ":" + user.UserName, user.Email, user.UserName, "User added to group via CreateUser on " + DateTime.Now.ToShortDateString() + ".");
+            web.Update();
 
             // add to parent sites.
-            if (personalPermissions.ParentWeb != null && personalPermissions.ParentWeb.ID != SPContext.Current.Site.RootWeb.ID)
+            if (web.ParentWeb != null && web.ParentWeb.ID != SPContext.Current.Site.RootWeb.ID)
             {
-              SPWeb parentSite = personalPermissions.ParentWeb;
-              using (parentSite)
+              using (SPWeb parentSite = web.ParentWeb)
               {
                 parentSite.AllowUnsafeUpdates = true;
                 parentSite.SiteGroups[parentSite.Title + "_Everyone"].AddUser(hybridProvider.Name + ":" + user.UserName, user.Email, user.UserName, "User added to group via CreateUser on " + DateTime.Now.ToShortDateString() + ".");
@@ -415,8 +403,7 @@ namespace Catalyst.SharePoint.WebParts.UserControls
         }
 
         // Add to CaRMA Everyone, Employees, and Clients group if needed.
-        SPWeb rootSite = SharePointHelpers.GetRootWeb();
-        using (rootSite)
+        using (SPWeb rootSite = SharePointHelpers.GetRootWeb())
         {
           rootSite.AllowUnsafeUpdates = true;
           rootSite.SiteGroups["Everyone"].AddUser(hybridProvider.Name + ":" + user.UserName, user.Email, user.UserName, "User added to group via CreateUser on " + DateTime.Now.ToShortDateString() + ".");
