@@ -88,69 +88,69 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                 }
             }
             try {
-                using (SPWeb everything = SharePointHelpers.GetAllWebs().Add(SharePointHelpers.GetWebUrlName(clientTitle),
+                using (SPWeb clientWeb = SharePointHelpers.GetAllWebs().Add(SharePointHelpers.GetWebUrlName(clientTitle),
                     txtClientName.Text, "This is the main site for " + txtClientName.Text + " Connect! projects.",
                     1033, clientTemplate, true, false)) {
                         // Break Client Site from the Root Site
-                        if (!everything.HasUniqueRoleAssignments)
-                            everything.BreakRoleInheritance(false);
+                        if (!clientWeb.HasUniqueRoleAssignments)
+                            clientWeb.BreakRoleInheritance(false);
                         // Get Role Definitions & Create Groups for the Client Site
-                        foreach (SPRoleDefinition role in everything.RoleDefinitions) {
+                        foreach (SPRoleDefinition role in clientWeb.RoleDefinitions) {
                             if (role.Name == "Limited Access")
                                 continue;
-                            everything.SiteGroups.Add(txtClientName.Text + "_" + role.Name, everything.CurrentUser, everything.CurrentUser,
+                            clientWeb.SiteGroups.Add(txtClientName.Text + "_" + role.Name, clientWeb.CurrentUser, clientWeb.CurrentUser,
                                 "These are the users with " + role.Name + " rights to the " + txtClientName.Text + " Connect! Client Site.");
-                            SPRoleAssignment assignment = new SPRoleAssignment(everything.SiteGroups[txtClientName.Text + "_" + role.Name]);
+                            SPRoleAssignment assignment = new SPRoleAssignment(clientWeb.SiteGroups[txtClientName.Text + "_" + role.Name]);
                             assignment.RoleDefinitionBindings.Add(role);
-                            everything.RoleAssignments.Add(assignment);
+                            clientWeb.RoleAssignments.Add(assignment);
                         }
                         // Create Everyone Group for the Client Site
-                        everything.SiteGroups.Add(txtClientName.Text + "_Everyone", everything.CurrentUser, everything.CurrentUser, 
+                        clientWeb.SiteGroups.Add(txtClientName.Text + "_Everyone", clientWeb.CurrentUser, clientWeb.CurrentUser, 
                             "There are all the users who have access to the " + txtClientName.Text + " Connect! Client Site.");
-                        SPRoleAssignment ev = new SPRoleAssignment(everything.SiteGroups[txtClientName.Text + "_Everyone"]);
-                        ev.RoleDefinitionBindings.Add(everything.RoleDefinitions["Read"]);
-                        everything.RoleAssignments.Add(ev);
+                        SPRoleAssignment everyoneAssignment = new SPRoleAssignment(clientWeb.SiteGroups[txtClientName.Text + "_Everyone"]);
+                        everyoneAssignment.RoleDefinitionBindings.Add(clientWeb.RoleDefinitions["Read"]);
+                        clientWeb.RoleAssignments.Add(everyoneAssignment);
                         foreach (ListItem li in cblClientUsers.Items) {
                             try {
                                 string userName = li.Text.Substring(0, li.Text.LastIndexOf(" ("));
                                 string roleName = li.Text.Substring(li.Text.LastIndexOf("(") + 1);
                                 roleName = roleName.Substring(0, roleName.Length - 1);
                                 MembershipUser user = ProviderHelpers.GetUserFromEmail(li.Value);
-                                everything.SiteGroups[txtClientName.Text + "_" + roleName].AddUser(provider.Name + ":" + user.UserName,
+                                clientWeb.SiteGroups[txtClientName.Text + "_" + roleName].AddUser(provider.Name + ":" + user.UserName,
                                     user.Email, user.UserName, "This user was added via CreateConnectSite on " + DateTime.Now.ToString());
-                                everything.SiteGroups[txtClientName.Text + "_Everyone"].AddUser(provider.Name + ":" + user.UserName,
+                                clientWeb.SiteGroups[txtClientName.Text + "_Everyone"].AddUser(provider.Name + ":" + user.UserName,
                                     user.Email, user.UserName, "This user was added via CreateConnectSite on " + DateTime.Now.ToString());
                             } catch (Exception ex) {
                                 litError.Text += SharePointHelpers.SetText("Unable to add user: " + li.Text.Substring(0, li.Text.LastIndexOf(" (")) + ": " + ex.ToString() + "<br />",
                                     SharePointHelpers.CaptionType.Error);
                             }
                         }
-                        everything.Update();
-                        StringBuilder url = new StringBuilder();
+                        clientWeb.Update();
+                        StringBuilder webIds = new StringBuilder();
                         // Set Client Site ID: the links are built from the webs themselves
-                        url.Append(everything.ID);
+                        webIds.Append(clientWeb.ID);
                         // Build Project Site
                         if (chkProject.Checked) {
                             string projectTitle = txtProjectName.Text.ToLower().Replace(" ", string.Empty).Replace("&", string.Empty);
-                            using (SPWeb members = everything.Webs.Add(SharePointHelpers.GetWebUrlName(projectTitle),
+                            using (SPWeb projectWeb = clientWeb.Webs.Add(SharePointHelpers.GetWebUrlName(projectTitle),
                                 txtProjectName.Text, "This is the project site for " + txtClientName.Text + " " + txtProjectName.Text + ".",
                                 1033, projectTemplate, true, false)) {
-                                    if (!members.HasUniqueRoleAssignments)
-                                        members.BreakRoleInheritance(false);
-                                    foreach (SPRoleDefinition role in members.RoleDefinitions) {
+                                    if (!projectWeb.HasUniqueRoleAssignments)
+                                        projectWeb.BreakRoleInheritance(false);
+                                    foreach (SPRoleDefinition role in projectWeb.RoleDefinitions) {
                                         if (role.Name == "Limited Access")
                                             continue;
-                                        members.SiteGroups.Add(txtProjectName.Text + "_" + role.Name, members.CurrentUser, members.CurrentUser,
+                                        projectWeb.SiteGroups.Add(txtProjectName.Text + "_" + role.Name, projectWeb.CurrentUser, projectWeb.CurrentUser,
                                             "These are the users with " + role.Name + " rights to the " + txtProjectName.Text + " Connect! Project Site.");
-                                        SPRoleAssignment assignment = new SPRoleAssignment(members.SiteGroups[txtProjectName.Text + "_" + role.Name]);
+                                        SPRoleAssignment assignment = new SPRoleAssignment(projectWeb.SiteGroups[txtProjectName.Text + "_" + role.Name]);
                                         assignment.RoleDefinitionBindings.Add(role);
-                                        members.RoleAssignments.Add(assignment);
+                                        projectWeb.RoleAssignments.Add(assignment);
                                     }
-                                    members.SiteGroups.Add(txtProjectName.Text + "_Everyone", everything.CurrentUser, everything.CurrentUser,
+                                    projectWeb.SiteGroups.Add(txtProjectName.Text + "_Everyone", clientWeb.CurrentUser, clientWeb.CurrentUser,
                                             "There are all the users who have access to the " + txtProjectName.Text + " Connect! Project Site.");
-                                    SPRoleAssignment ev2 = new SPRoleAssignment(everything.SiteGroups[txtProjectName.Text + "_Everyone"]);
-                                    ev2.RoleDefinitionBindings.Add(everything.RoleDefinitions["Read"]);
-                                    members.RoleAssignments.Add(ev2);
+                                    SPRoleAssignment projectEveryoneAssignment = new SPRoleAssignment(clientWeb.SiteGroups[txtProjectName.Text + "_Everyone"]);
+                                    projectEveryoneAssignment.RoleDefinitionBindings.Add(clientWeb.RoleDefinitions["Read"]);
+                                    projectWeb.RoleAssignments.Add(projectEveryoneAssignment);
                                     // Add Users to Groups
                                     if (chkInheritPermissions.Checked) {
                                         foreach (ListItem li in cblClientUsers.Items) {
@@ -159,9 +159,9 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                                                 string roleName = li.Text.Substring(li.Text.LastIndexOf("(") + 1);
                                                 roleName = roleName.Substring(0, roleName.Length - 1);
                                                 MembershipUser user = ProviderHelpers.GetUserFromEmail(li.Value);
-                                                members.SiteGroups[txtProjectName.Text + "_Everyone"].AddUser(provider.Name + ":" + user.UserName,
+                                                projectWeb.SiteGroups[txtProjectName.Text + "_Everyone"].AddUser(provider.Name + ":" + user.UserName,
                                                     user.Email, user.UserName, "This user was added via CreateConnectSite on " + DateTime.Now.ToString());
-                                                members.SiteGroups[txtProjectName.Text + "_" + roleName].AddUser(provider.Name + ":" + user.UserName,
+                                                projectWeb.SiteGroups[txtProjectName.Text + "_" + roleName].AddUser(provider.Name + ":" + user.UserName,
                                                     user.Email, user.UserName, "This user was added via CreateConnectSite on " + DateTime.Now.ToString());
                                             } catch (Exception ex) {
                                                 litError.Text += SharePointHelpers.SetText("Unable to add user: " + li.Text.Substring(0, li.Text.LastIndexOf(" (")) + ": " + ex.ToString() + "<br />",
@@ -175,9 +175,9 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                                                 string roleName = li.Text.Substring(li.Text.LastIndexOf("(") + 1);
                                                 roleName = roleName.Substring(0, roleName.Length - 1);
                                                 MembershipUser user = ProviderHelpers.GetUserFromEmail(li.Value);
-                                                members.SiteGroups[txtProjectName.Text + "_Everyone"].AddUser(provider.Name + ":" + user.UserName,
+                                                projectWeb.SiteGroups[txtProjectName.Text + "_Everyone"].AddUser(provider.Name + ":" + user.UserName,
                                                     user.Email, user.UserName, "This user was added via CreateConnectSite on " + DateTime.Now.ToString());
-                                                members.SiteGroups[txtProjectName.Text + "_" + roleName].AddUser(provider.Name + ":" + user.UserName,
+                                                projectWeb.SiteGroups[txtProjectName.Text + "_" + roleName].AddUser(provider.Name + ":" + user.UserName,
                                                     user.Email, user.UserName, "This user was added via CreateConnectSite on " + DateTime.Now.ToString());
                                             } catch (Exception ex) {
                                                 litError.Text += SharePointHelpers.SetText("Unable to add user: " + li.Text.Substring(0, li.Text.LastIndexOf(" (")) + ": " + ex.ToString() + "<br />",
@@ -185,19 +185,19 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
                                             }
                                         }
                                     }
-                                    members.Update();
+                                    projectWeb.Update();
                                     // Set Project Site ID
-                                    url.Append(" ");
-                                    url.Append(members.ID);
+                                    webIds.Append(" ");
+                                    webIds.Append(projectWeb.ID);
                             }
                         }
                         string currentLocation = Request.Url.ToString();
                         if (currentLocation.Contains("?"))
                             currentLocation = currentLocation.Substring(0, currentLocation.IndexOf("?"));
                         if (!string.IsNullOrEmpty(litError.Text))
-                            litError.Text += GetCreatedSiteText(url.ToString());
+                            litError.Text += GetCreatedSiteText(webIds.ToString());
                         else
-                            Response.Redirect(currentLocation + "?CreateText=" + HttpUtility.UrlEncode(url.ToString()));
+                            Response.Redirect(currentLocation + "?CreateText=" + HttpUtility.UrlEncode(webIds.ToString()));
                 }
             } catch (Exception ex) {
                 litError.Text += SharePointHelpers.SetText(ex.ToString(), SharePointHelpers.CaptionType.Error);
@@ -343,8 +343,8 @@ namespace Catalyst.SharePoint.WebParts.UserControls {
         }
 
         private SPRoleDefinition GetRoleDefinition(string name) {
-            SPWeb everything = SharePointHelpers.GetRootWeb();
-            foreach (SPRoleDefinition role in everything.RoleDefinitions) {
+            SPWeb rootWeb = SharePointHelpers.GetRootWeb();
+            foreach (SPRoleDefinition role in rootWeb.RoleDefinitions) {
                 if (role.Name == name)
                     return role;
             }

@@ -125,24 +125,24 @@ namespace Catalyst.SharePoint.WebParts.UserControls
                                     if (roleDefinition.Name == "Limited Access")
                                         continue;
 
-                                    List<SPUser> removeAdminUsers = new List<SPUser>();
+                                    List<SPUser> removeRoleUsers = new List<SPUser>();
                                     foreach (SPUser user in spWeb.SiteGroups[actualGroupName + "_" + roleDefinition.Name].Users)
                                     {
                                         if (user.LoginName.ToLower() == userName.ToLower())
-                                            removeAdminUsers.Add(user);
+                                            removeRoleUsers.Add(user);
                                     }
-                                    foreach (SPUser removeUser in removeAdminUsers)
+                                    foreach (SPUser removeUser in removeRoleUsers)
                                     {
                                         spWeb.SiteGroups[actualGroupName + "_" + roleDefinition.Name].RemoveUser(removeUser);
                                         // Checklist items for role groups the user was taken out
                                         // of are also queued, so the list matches the new
                                         // memberships.
-                                        foreach (ListItem everyoneGroupItem in cblGroups.Items)
+                                        foreach (ListItem roleGroupItem in cblGroups.Items)
                                         {
-                                            if (everyoneGroupItem.Text == actualGroupName + "_" + roleDefinition.Name)
+                                            if (roleGroupItem.Text == actualGroupName + "_" + roleDefinition.Name)
                                             {
-                                                if (!removeGroups.Contains(everyoneGroupItem))
-                                                    removeGroups.Add(everyoneGroupItem);
+                                                if (!removeGroups.Contains(roleGroupItem))
+                                                    removeGroups.Add(roleGroupItem);
                                             }
                                         }
                                     }
