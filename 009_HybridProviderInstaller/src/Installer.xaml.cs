@@ -190,7 +190,7 @@ namespace HybridProviderInstaller
 
                     // DirectoryEntry binds lazily. The search forces a real round trip, so a wrong
                     // server or wrong credentials throw here. The result itself is not used.
-                    SearchResult res = search.FindOne();
+                    search.FindOne();
 
                     ShowError("Connection Successful", String.Format("Connection to {0} successful!", adEntry.Name));
                 }
@@ -229,14 +229,14 @@ namespace HybridProviderInstaller
 
             // An empty list passes. The first property with a missing name or type stops the
             // check.
-            foreach (HybridProperty hp in properties)
+            foreach (HybridProperty property in properties)
             {
-                if (String.IsNullOrEmpty(hp.Name))
+                if (String.IsNullOrEmpty(property.Name))
                 {
                     ShowError("Property Name Missing", "Please enter a value for all Property Names.");
                     return;
                 }
-                else if (String.IsNullOrEmpty(hp.TypeName))
+                else if (String.IsNullOrEmpty(property.TypeName))
                 {
                     ShowError("Property Type Missing", "Please select a value for all Property Types.");
                     return;
@@ -1086,7 +1086,6 @@ namespace HybridProviderInstaller
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             info.CreateNoWindow = true;
-            info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
 
             // The arguments already begin with a space, so the subject reads e.g. "gacutil.exe
@@ -1144,13 +1143,13 @@ namespace HybridProviderInstaller
         {
             // Returns the same instance the form's controls are bound to, not a copy. Changes made
             // through it change both what the form shows and what gets installed.
-            HybridProviderSettings line = GetObjectFromResource<HybridProviderSettings>("_settings");
+            HybridProviderSettings settings = GetObjectFromResource<HybridProviderSettings>("_settings");
 
             // PasswordBox.Password cannot be data-bound, so the password is copied into the
             // settings object on every call.
-            line.ADPassword = txtAdminPassword.Password;
+            settings.ADPassword = txtAdminPassword.Password;
 
-            return line;
+            return settings;
         }
 
         private void SetSettings(HybridProviderSettings settings)
