@@ -21,12 +21,12 @@ namespace Catalyst.SharePoint.Authentication
             // inner provider is configured.
             base.Initialize(name, config);
 
-            System.Collections.Specialized.NameValueCollection nvc = new System.Collections.Specialized.NameValueCollection();
-            nvc.Add("applicationName", ConfigurationManager.AppSettings["ApplicationName"]);
-            nvc.Add("connectionStringName", "LocalSqlServer");
+            System.Collections.Specialized.NameValueCollection sqlConfig = new System.Collections.Specialized.NameValueCollection();
+            sqlConfig.Add("applicationName", ConfigurationManager.AppSettings["ApplicationName"]);
+            sqlConfig.Add("connectionStringName", "LocalSqlServer");
             // The inner SQL provider is initialized in both modes, so the LocalSqlServer
             // connection string must exist even when site groups serve the roles.
-            _sqlRoleProvider.Initialize("AspNetSqlRoleProvider", nvc);
+            _sqlRoleProvider.Initialize("AspNetSqlRoleProvider", sqlConfig);
 
             // A missing setting keeps the default of true, the SQL store; true for SharePoint means
             // false for SQL. A value that is not "true" or "false" makes Convert.ToBoolean throw
