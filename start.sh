@@ -51,17 +51,17 @@ EOF
 
 # The files the installer copies: feature definitions, pages, and the assemblies it puts in the
 # GAC, which on this machine are the farm's 12/bin (for stsadm) and the site's bin.
-installer="$root/009_HybridProviderInstaller/bin/Debug"
+installer="$root/HybridProviderInstaller/bin/Debug"
 for feature in HybridProvider HybridRoller AJAXInstaller HybridProfiler; do
   mkdir -p "12/TEMPLATE/FEATURES/$feature"
   cp "$installer/$feature/Feature.xml" "12/TEMPLATE/FEATURES/$feature/"
 done
 cp "$installer/HybridProvider/UserLogin.aspx" wss/80/
 cp "$installer"/HybridProfiler/*.as?x 12/TEMPLATE/LAYOUTS/HybridProfiler/
-cp "$root/007_CatalystSharePointWeb/src/TestHarness.aspx" 12/TEMPLATE/LAYOUTS/HybridProfiler/
+cp "$root/Catalyst.SharePoint.Web/src/TestHarness.aspx" 12/TEMPLATE/LAYOUTS/HybridProfiler/
 cp "$installer"/*.dll 12/bin/
 cp "$root"/stubs/stsadm/bin/Debug/stsadm.exe 12/bin/
-for bin in "$installer" "$root/008_CatalystSharePointWebParts/bin/Debug" "$root/stubs/SqlServer/bin/Debug"; do
+for bin in "$installer" "$root/Catalyst.SharePoint.WebParts/bin/Debug" "$root/stubs/SqlServer/bin/Debug"; do
   cp "$bin"/*.dll wss/80/bin/
 done
 
@@ -77,9 +77,9 @@ mono 12/bin/stsadm.exe -o siteowner -url "http://127.0.0.1:8080" -ownerlogin "Hy
 # parts' pages and user controls stand in a folder of their own.
 ln -s "$state/12/TEMPLATE/LAYOUTS" wss/80/_layouts
 mkdir -p wss/80/WebParts/UserControls
-cp "$root"/008_CatalystSharePointWebParts/src/*.aspx wss/80/WebParts/
-cp "$root"/008_CatalystSharePointWebParts/src/UserControls/*.ascx wss/80/WebParts/UserControls/
-cp "$root/008_CatalystSharePointWebParts/ForgotPasswordBody.txt" "$root/stubs/SharePoint/default.aspx" wss/80/
+cp "$root"/Catalyst.SharePoint.WebParts/src/*.aspx wss/80/WebParts/
+cp "$root"/Catalyst.SharePoint.WebParts/src/UserControls/*.ascx wss/80/WebParts/UserControls/
+cp "$root/Catalyst.SharePoint.WebParts/ForgotPasswordBody.txt" "$root/stubs/SharePoint/default.aspx" wss/80/
 # Settings of this site that no feature writes: the database stand-in's provider, the web parts'
 # settings, mail (to the mail server stand-in, which keeps it in the pickup folder), and sign-in for everything but the sign-in pages.
 perl -0pi -e 's|</appSettings>|<add key="SiteNamesToIgnore" value="" /><add key="GroupNamesToIgnore" value="Everyone;Clients;Employees" /><add key="ClientTemplate" value="DEFAULT" /><add key="ProjectTemplate" value="DEFAULT" /></appSettings>|' wss/80/web.config
