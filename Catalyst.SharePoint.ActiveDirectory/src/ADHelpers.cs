@@ -10,7 +10,7 @@ namespace Catalyst.SharePoint.ActiveDirectory
     {
         public static string GetPropertyFromOtherProperty(string propSearchName, string propSearchValue, string propReturnName)
         {
-            using (DirectoryEntry entry = GetDirectoryEntry(ConfigurationManager.ConnectionStrings["LocalAdServer"].ConnectionString, ConfigurationManager.AppSettings["ADDomainBlackslashUsername"], ConfigurationManager.AppSettings["ADPassword"]))
+            using (DirectoryEntry entry = GetServiceAccountEntry())
             {
                 DirectorySearcher search = new DirectorySearcher(entry);
                 // Only the search value is escaped; the attribute name is inserted as given.
